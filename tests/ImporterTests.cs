@@ -119,7 +119,7 @@ ex:twice a skos:Concept ; skos:inScheme ex:scheme ; skos:prefLabel ""Twice""@en 
         new TBXImporter("Managed Metadata Service", group).importTaxonomy(TestFarm.Site(), tbx, true);
         Term car = TermOf(GroupOf(group), "car");
         Assert.Equal("Cars", car.TermSet.Name);
-        Assert.Equal("c1", car.CustomProperties["uri"]);
+        Assert.Equal("urn:tbx:Cars#c1", car.CustomProperties["uri"]);
         Assert.Equal("Auto", car.GetDefaultLabel(1031));
         Assert.Contains(car.Labels, x => x.Value == "automobile" && !x.IsDefaultForLanguage);
         Assert.Contains(car.Labels, x => x.Value == "Kraftwagen" && x.Language == 1031 && !x.IsDefaultForLanguage);
@@ -142,6 +142,7 @@ ex:twice a skos:Concept ; skos:inScheme ex:scheme ; skos:prefLabel ""Twice""@en 
         new SkosImporter("Managed Metadata Service", group).importTaxonomy(TestFarm.Site(), Write(Animals, ".ttl"), true);
         Group g = GroupOf(group);
         TermOf(g, "Cat").CreateTerm("Kitten", 1033);
+        TermOf(g, "Pet").SetCustomProperty("uri", "pet, no URI");
         g.TermStore.CommitAll();
         g = GroupOf(group);
 
@@ -159,7 +160,8 @@ ex:twice a skos:Concept ; skos:inScheme ex:scheme ; skos:prefLabel ""Twice""@en 
             foreach (Term term in g.TermSets.SelectMany(x => x.GetAllTerms()))
             {
                 Term other = TermOf(back, term.Name);
-                Assert.Equal(term.CustomProperties.ContainsKey("uri") ? term.CustomProperties["uri"] : "http://example.org/export/" + term.Id, other.CustomProperties["uri"]);
+                term.CustomProperties.TryGetValue("uri", out string uri);
+                Assert.Equal(uri != null && uri.StartsWith("http") ? uri : "http://example.org/export/" + term.Id, other.CustomProperties["uri"]);
                 Assert.Equal(term.Labels.Select(x => x.Language + x.Value + x.IsDefaultForLanguage).OrderBy(x => x), other.Labels.Select(x => x.Language + x.Value + x.IsDefaultForLanguage).OrderBy(x => x));
                 Assert.Equal(Parents(term), Parents(other));
                 Assert.Equal(term.GetDescription(1033), other.GetDescription(1033));

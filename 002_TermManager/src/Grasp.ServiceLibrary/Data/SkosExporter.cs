@@ -127,7 +127,7 @@ namespace Grasp.ServiceLibrary.Data
         private string uri(TermSetItem item)
         {
             string uri;
-            return item.CustomProperties.TryGetValue("uri", out uri) ? uri : _prefix + item.Id;
+            return item.CustomProperties.TryGetValue("uri", out uri) && Uri.IsWellFormedUriString(uri, UriKind.Absolute) ? uri : _prefix + item.Id;
         }
 
         private static string tag(int lcid)

@@ -10,7 +10,7 @@ namespace Grasp.ServiceLibrary.Data
 {
     /// <summary>
     /// Imports a TBX termbase (TermBase eXchange, ISO 30042) into one term set: a term per
-    /// termEntry (its id kept in "uri"), per langSet its preferred term as the default label and
+    /// termEntry (its "uri" is urn:tbx:&lt;title&gt;#&lt;id&gt;), per langSet its preferred term as the default label and
     /// the others as synonyms, definitions as descriptions.
     /// </summary>
     public class TBXImporter : TermImporter
@@ -76,7 +76,7 @@ namespace Grasp.ServiceLibrary.Data
             foreach (XElement entry in all(document.Root, "termEntry").Concat(all(document.Root, "conceptEntry")))
             {
                 number++;
-                Concept concept = new Concept { Uri = (string)entry.Attribute("id") ?? "termEntry" + number };
+                Concept concept = new Concept { Uri = "urn:tbx:" + Uri.EscapeDataString(scheme.Name) + "#" + ((string)entry.Attribute("id") ?? "termEntry" + number) };
                 concept.Definitions.AddRange(definitions(entry, ""));
                 foreach (XElement langSet in entry.Elements().Where(x => x.Name.LocalName == "langSet" || x.Name.LocalName == "langSec"))
                 {

@@ -12,7 +12,7 @@ using Microsoft.SharePoint.Utilities;
 
 namespace GraspServiceApplication.cmdlet
 {
-    [Cmdlet(VerbsData.Push, "GraspImportOntologyFileIntoTermStore", SupportsShouldProcess = false)]
+    [Cmdlet(VerbsCommon.Push, "GraspImportOntologyFileIntoTermStore", SupportsShouldProcess = false)]
     [Guid("f965d185-bb34-47da-8e7b-1df72d886ddb")]
     class GraspImportOntologyFileIntoTermStore : SPSetCmdletBase<SPFarm>
     {

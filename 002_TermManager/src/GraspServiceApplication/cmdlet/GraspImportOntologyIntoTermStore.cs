@@ -8,7 +8,7 @@ using Grasp.ServiceLibrary.Data;
 
 namespace GraspServiceApplication.cmdlet
 {
-    [Cmdlet(VerbsData.Push, "GraspImportOntologyIntoTermStore", SupportsShouldProcess = false)]
+    [Cmdlet(VerbsCommon.Push, "GraspImportOntologyIntoTermStore", SupportsShouldProcess = false)]
     [Guid("d772b7e2-251c-44d4-badd-4b39e316a4b6")]
     class GraspImportOntologyIntoTermStore : SPSetCmdletBase<SPFarm>
     {

@@ -10,7 +10,7 @@ using Grasp.ServiceLibrary.Tools;
 
 namespace GraspServiceApplication.cmdlet
 {
-    [Cmdlet(VerbsData.Push, "GraspImportTBXFileIntoTermStore", SupportsShouldProcess = false)]
+    [Cmdlet(VerbsCommon.Push, "GraspImportTBXFileIntoTermStore", SupportsShouldProcess = false)]
     [Guid("85010c0d-54b5-404a-a927-c23aca20a367")]
     internal class GraspImportTBXFileIntoTermStore : SPSetCmdletBase<SPFarm>
     {

@@ -9,7 +9,7 @@ using Grasp.ServiceLibrary.Tools;
 
 namespace GraspServiceApplication.cmdlet
 {
-    [Cmdlet(VerbsData.Push, "GraspUpdateOntologyInTermStore", SupportsShouldProcess = false)]
+    [Cmdlet(VerbsCommon.Push, "GraspUpdateOntologyInTermStore", SupportsShouldProcess = false)]
     [Guid("23f4e129-038b-40de-98c7-7a65db0b5b43")]
     internal class GraspUpdateOntologyInTermStore : SPSetCmdletBase<SPFarm>
     {

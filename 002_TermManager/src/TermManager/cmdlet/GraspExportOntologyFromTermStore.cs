@@ -17,7 +17,7 @@ namespace TermManager.cmdlet
     /// names are given.
     /// </summary>
     [Guid("90ba5046-a904-4f15-8ce5-5bd3f4d13e7d")]
-    [Cmdlet(VerbsData.Push, "GraspExportOntologyFromTermStore", SupportsShouldProcess = false)]
+    [Cmdlet(VerbsCommon.Push, "GraspExportOntologyFromTermStore", SupportsShouldProcess = false)]
     internal class GraspExportOntologyFromTermStore : SPSetCmdletBase<SPFarm>
     {
         [Parameter(Mandatory = true, ValueFromPipeline = false, Position = 0)]
