@@ -16,6 +16,14 @@ static class TestFarm
         Environment.SetEnvironmentVariable("SP_FARM_FILE", Path.Combine(Root, "farm.json"));
         Environment.SetEnvironmentVariable("SP_HIVE", Path.Combine(Root, "hive"));
         Environment.SetEnvironmentVariable("SP_SITE_URL", "http://127.0.0.1:8080");
+        // the project's feature definitions, as the build lays them into the hive
+        string repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        foreach (string file in Directory.GetFiles(Path.Combine(repository, "002_TermManager/src/TermManager/Features"), "*.xml", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(Root, "hive/TEMPLATE/FEATURES", Path.GetFileName(Path.GetDirectoryName(file)), Path.GetFileName(file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
     }
 
     public static SPSite Site() => new SPSite("http://127.0.0.1:8080");

@@ -16,6 +16,7 @@ namespace Microsoft.SharePoint.Administration
         public static SPFarm Local => new SPFarm();
 
         public SPServiceProxyCollection ServiceProxies { get; } = new SPServiceProxyCollection();
+        public SPFeatureDefinitionCollection FeatureDefinitions { get; } = new SPFeatureDefinitionCollection();
     }
 
     /// <summary>The content service: the stand-in's one web application holds every site collection.</summary>

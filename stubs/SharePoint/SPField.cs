@@ -222,7 +222,7 @@ namespace Microsoft.SharePoint
         public object Parent { get; internal set; }
     }
 
-    /// <summary>The features active on a site or web.</summary>
+    /// <summary>The features active on a site or web; activating one runs its receiver's FeatureActivated.</summary>
     public class SPFeatureCollection : IEnumerable<SPFeature>
     {
         readonly List<SPFeature> features;
@@ -244,10 +244,13 @@ namespace Microsoft.SharePoint
             feature = new SPFeature(featureId, parent);
             features.Add(feature);
             FarmData.Save(save);
+            SPFeatureDefinition.Run(featureId, feature, (r, p) => r.FeatureActivated(p));
             return feature;
         }
 
-        public void Remove(Guid featureId)
+        public void Remove(Guid featureId) => Remove(featureId, false);
+
+        public void Remove(Guid featureId, bool force)
         {
             features.RemoveAll(f => f.DefinitionId == featureId);
             FarmData.Save(save);

@@ -63,12 +63,27 @@ namespace Microsoft.SharePoint
             return item;
         }
 
-        internal void Save(SPListItem item) => FarmData.Save(f =>
+        /// <summary>
+        /// Runs the "-ing" receivers (a cancel undoes the change and throws SPException with the
+        /// receiver's message), writes the item to the farm file, then runs the "-ed" receivers.
+        /// </summary>
+        internal void Save(SPListItem item, bool adding, Action undo)
         {
-            SPList stored = Persisted(f);
-            stored.lastItemId = Math.Max(stored.lastItemId, lastItemId);
-            FarmData.Replace(stored.items, item, i => i.ID == item.ID);
-        });
+            var properties = new SPItemEventProperties { Web = ParentWeb, List = this, ListItem = adding ? null : item, AfterUrl = item.Url };
+            if (!SPFeatureDefinition.FireItemEvent(this, adding ? "ItemAdding" : "ItemUpdating", properties))
+            {
+                undo?.Invoke();
+                throw new SPException(properties.ErrorMessage);
+            }
+            FarmData.Save(f =>
+            {
+                SPList stored = Persisted(f);
+                stored.lastItemId = Math.Max(stored.lastItemId, lastItemId);
+                FarmData.Replace(stored.items, item, i => i.ID == item.ID);
+            });
+            properties.ListItem = item;
+            SPFeatureDefinition.FireItemEvent(this, adding ? "ItemAdded" : "ItemUpdated", properties);
+        }
     }
 
     public class SPListCollection : IEnumerable<SPList>
@@ -131,9 +146,9 @@ namespace Microsoft.SharePoint
             set { values[Fields.GetField(fieldName).InternalName] = value; }
         }
 
-        public void Update() => ParentList.Save(this);
-        public void SystemUpdate() => ParentList.Save(this);
-        public void SystemUpdate(bool incrementListItemVersion) => ParentList.Save(this);
+        public void Update() => ParentList.Save(this, false, null);
+        public void SystemUpdate() => ParentList.Save(this, false, null);
+        public void SystemUpdate(bool incrementListItemVersion) => ParentList.Save(this, false, null);
     }
 
     public class SPListItemCollection : IEnumerable<SPListItem>
@@ -189,10 +204,12 @@ namespace Microsoft.SharePoint
             SPListItem item = list.items.FirstOrDefault(i => i.File != null && i.File.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (item != null && !overwrite)
                 throw new SPException("A file with the name " + name + " already exists.");
+            bool adding = item == null;
             item = item ?? list.NewItem();
+            SPFile old = item.file;
             item.file = new SPFile(name, file) { Item = item };
             item.values["FileLeafRef"] = name;
-            list.Save(item);
+            list.Save(item, adding, () => { if (adding) list.items.Remove(item); else item.file = old; });
             return item.File;
         }
     }

@@ -132,6 +132,13 @@ namespace Microsoft.SharePoint
             return item;
         }
 
+        /// <summary>The file at this web-relative, server-relative or absolute URL.</summary>
+        public SPFile GetFile(string strUrl)
+        {
+            string path = strUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) || strUrl.StartsWith("/") ? strUrl : ServerRelativeUrl.TrimEnd('/') + "/" + strUrl;
+            return GetListItem(path).File;
+        }
+
         /// <summary>The list whose root folder (or a page in it) has this URL.</summary>
         public SPList GetList(string strUrl)
         {

@@ -41,14 +41,14 @@ namespace Grasp.ServiceLibrary.Data
             this.groupId = groupId;
         }
 
-        protected class Scheme
+        protected internal class Scheme
         {
             public string Uri;
             public string Name;
             public readonly List<Concept> Concepts = new List<Concept>();
         }
 
-        protected class Concept
+        protected internal class Concept
         {
             public string Uri;
             /// <summary>Pairs of language tag ("" for none) and text.</summary>
@@ -61,6 +61,15 @@ namespace Grasp.ServiceLibrary.Data
 
         /// <summary>Reads the schemes and their concepts; throws when the content can't be read.</summary>
         protected abstract List<Scheme> readConcepts(Stream content, string fileName);
+
+        /// <summary>The schemes of the content; throws when it holds no concept this importer can read.</summary>
+        internal List<Scheme> check(Stream content, string fileName)
+        {
+            List<Scheme> schemes = readConcepts(content, fileName);
+            if (!schemes.Any(x => x.Concepts.Count > 0))
+                throw new ArgumentException(Path.GetFileName(fileName) + " holds no concept to import.");
+            return schemes;
+        }
 
         /// <summary>The languages labels are imported in: the term store's working languages.</summary>
         public void initSupportedLanguages(string termStore, SPSite site)
@@ -103,9 +112,7 @@ namespace Grasp.ServiceLibrary.Data
             bool moveTerms, bool deleteObsoleteTerms, bool deleteManuallyCreatedTerms, bool deleteObsoleteLabels)
         {
             ErrorMessages.Clear();
-            List<Scheme> schemes = readConcepts(content, fileName);
-            if (!schemes.Any(x => x.Concepts.Count > 0))
-                throw new ArgumentException(Path.GetFileName(fileName) + " holds no concept to import.");
+            List<Scheme> schemes = check(content, fileName);
 
             TermStore store = findTermStore(new TaxonomySession(site), termStoreName, termStoreId);
             if (supportedLanguages == null)

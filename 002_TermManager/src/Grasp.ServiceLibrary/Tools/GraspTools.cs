@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Taxonomy;
 
 namespace Grasp.ServiceLibrary.Tools
 {
@@ -25,6 +27,15 @@ namespace Grasp.ServiceLibrary.Tools
             if (site == null)
                 throw new InvalidOperationException("The farm has no site collection.");
             return site;
+        }
+
+        /// <summary>Every managed metadata field of the site's root web and of its lists.</summary>
+        public static List<ManagedMetadataProperty> getAllManagedMetadataProperties(SPSite site)
+        {
+            SPWeb web = site.RootWeb;
+            return web.Fields.OfType<TaxonomyField>().Select(x => new ManagedMetadataProperty(x, null))
+                .Concat(web.Lists.SelectMany(list => list.Fields.OfType<TaxonomyField>().Select(x => new ManagedMetadataProperty(x, list))))
+                .ToList();
         }
     }
 }

@@ -8,7 +8,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Web.UI.HtmlControls;
 
 namespace TermManager.TermDetailsView

@@ -1,3 +1,4 @@
+extern alias rdf;
 using System;
 using System.Collections.Generic;
 using System.Web.Services;
@@ -8,7 +9,6 @@ using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Web;
 using System.Web.UI.HtmlControls;
 
@@ -44,7 +44,7 @@ namespace TermManager.ControlTemplates.TermManager
                         try
                         {
                             bool isTBX = false;
-                            String fileExtension = VDS.RDF.MimeTypesHelper.GetTrueFileExtension(item.File.Name).ToLower();
+                            String fileExtension = rdf::VDS.RDF.MimeTypesHelper.GetTrueFileExtension(item.File.Name).ToLower();
 
                             if (fileExtension.Equals(".tbx"))
                             {

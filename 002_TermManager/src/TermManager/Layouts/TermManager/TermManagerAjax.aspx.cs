@@ -8,7 +8,6 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint;
 
-using Microsoft.Office.Server.Search.Query;
 using Microsoft.Office.Server.Search.Administration;
 
 using Grasp.ServiceLibrary.Data.Dynatree;

@@ -1,14 +1,15 @@
+extern alias rdf;
 namespace TermManager.Layouts.TermManager {
   using System;
   using System.Web.UI;
   using System.Web.UI.WebControls;
+  using Label = System.Web.UI.WebControls.Label;
   using global::TermManager.TermTreeView;
   using Microsoft.SharePoint;
   using Microsoft.SharePoint.WebControls;
   using Microsoft.SharePoint.WebPartPages;
   using Microsoft.SharePoint.Utilities;
   using Microsoft.SharePoint.Taxonomy;
-  using Microsoft.SharePoint.Security;
   using global::TermManager.TermDetailsView;
 
   using System.Linq;
@@ -18,7 +19,6 @@ namespace TermManager.Layouts.TermManager {
 
 
   using Grasp.ServiceLibrary.Tools;
-  using Grasp.ServiceLibrary.DB;
   using Grasp.ServiceLibrary.Data;
 
   using System.IO;
@@ -121,7 +121,7 @@ namespace TermManager.Layouts.TermManager {
         string filename = FileUpload.FileName;
 
         bool isTbxFile = false;
-        string extension = VDS.RDF.MimeTypesHelper.GetTrueFileExtension(filename).ToLower();
+        string extension = rdf::VDS.RDF.MimeTypesHelper.GetTrueFileExtension(filename).ToLower();
         if (extension.Equals(".tbx")) {
           isTbxFile = true;
         }

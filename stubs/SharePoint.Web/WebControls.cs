@@ -1,0 +1,53 @@
+// Stand-in for SharePoint Server 2013's web layer (not SharePoint): layouts pages, style sheet
+// registration, the page status bar and the delegate control.
+using System.Collections.Generic;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>A page under /_layouts/15.</summary>
+    public class LayoutsPageBase : Page
+    {
+    }
+
+    public class CssRegistration : Control
+    {
+        /// <summary>Links the style sheet once into the current page's head (else into its form).</summary>
+        public static void Register(string url)
+        {
+            var page = (Page)HttpContext.Current.Handler;
+            var registered = page.Items[typeof(CssRegistration)] as HashSet<string>;
+            if (registered == null) page.Items[typeof(CssRegistration)] = registered = new HashSet<string>();
+            if (!registered.Add(url)) return;
+            string link = "<link rel=\"stylesheet\" type=\"text/css\" href=\"" + HttpUtility.HtmlAttributeEncode(url) + "\" />";
+            if (page.Header != null) page.Header.Controls.Add(new LiteralControl(link));
+            else page.ClientScript.RegisterClientScriptBlock(typeof(CssRegistration), url, link);
+        }
+    }
+
+    public enum SPPageStatusColor { Green, Red }
+
+    /// <summary>Shows status messages: one coloured div each, the message as HTML (as SharePoint's status bar takes it).</summary>
+    public class SPPageStatusSetter : Control
+    {
+        readonly List<KeyValuePair<SPPageStatusColor, string>> statuses = new List<KeyValuePair<SPPageStatusColor, string>>();
+
+        public void AddStatus(string title, string message, SPPageStatusColor color)
+            => statuses.Add(new KeyValuePair<SPPageStatusColor, string>(color, "<b>" + HttpUtility.HtmlEncode(title) + ":</b> " + message));
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            foreach (var status in statuses)
+                writer.Write("<div class=\"ms-status-" + status.Key.ToString().ToLowerInvariant() + "\" style=\"background-color:"
+                    + (status.Key == SPPageStatusColor.Green ? "#dff0d8" : "#f2dede") + "\">" + status.Value + "</div>");
+        }
+    }
+
+    /// <summary>Holds the controls that active features register for ControlId; the web host adds them.</summary>
+    public class DelegateControl : PlaceHolder
+    {
+        public string ControlId { get; set; }
+    }
+}
