@@ -10,7 +10,7 @@ public class FeatureTests
     [Fact]
     public void ActivatingCreatesTheOntologyContentTypeAndUninstallingRemovesIt()
     {
-        CmdletTests.Shell("Enable-SPFeature TermManagement -Url http://127.0.0.1:8080");
+        CmdletTests.Shell("Enable-SPFeature TermManagement -Url " + TestFarm.Url);
         SPWeb web = TestFarm.Site().RootWeb;
         SPContentType contentType = web.ContentTypes["OntologyMetadata"];
         Assert.Equal(new[] { "Deployed to group", "Deployed to termstore" }, contentType.Fields.Select(x => x.Title).OrderBy(x => x));
@@ -28,7 +28,7 @@ public class FeatureTests
     [Fact]
     public void LibraryRefusesAnUnreadableOntologyUnlessTheOtherFeatureIsActive()
     {
-        CmdletTests.Shell("Enable-SPFeature TermManager -Url http://127.0.0.1:8080");
+        CmdletTests.Shell("Enable-SPFeature TermManager -Url " + TestFarm.Url);
         SPWeb web = TestFarm.Site().RootWeb;
         SPList list = web.Lists[web.Lists.Add("Receivers " + Guid.NewGuid().ToString("N"), "", SPListTemplateType.DocumentLibrary)];
         byte[] valid = Encoding.UTF8.GetBytes(ImporterTests.Animals), broken = Encoding.UTF8.GetBytes("<rdf:RDF this is broken");

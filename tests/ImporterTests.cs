@@ -185,7 +185,7 @@ ex:twice a skos:Concept ; skos:inScheme ex:scheme ; skos:prefLabel ""Twice""@en 
 
         new SkosImporter("Managed Metadata Service", "").importTaxonomy(TestFarm.Site(), item, true);
 
-        SPListItem stored = new SPSite("http://127.0.0.1:8080").RootWeb.Lists[list.Title].GetItemById(item.ID);
+        SPListItem stored = TestFarm.Site().RootWeb.Lists[list.Title].GetItemById(item.ID);
         Assert.Equal("Managed Metadata Service", stored["Deployed to termstore"]);
         Assert.Matches("^New Group-[0-9a-f]{5}$", (string)stored["DeployedToGroup"]);
         Assert.NotNull(TermOf(GroupOf((string)stored["DeployedToGroup"]), "Dog"));

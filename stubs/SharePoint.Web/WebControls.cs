@@ -1,6 +1,7 @@
 // Stand-in for SharePoint Server 2013's web layer (not SharePoint): layouts pages, style sheet
 // registration, the page status bar and the delegate control.
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -45,9 +46,22 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    /// <summary>Holds the controls that active features register for ControlId; the web host adds them.</summary>
+    /// <summary>Holds the controls (ControlSrc) that the features active on the site and web register for ControlId.</summary>
     public class DelegateControl : PlaceHolder
     {
         public string ControlId { get; set; }
+
+        protected override void OnInit(System.EventArgs e)
+        {
+            base.OnInit(e);
+            SPContext context = SPContext.Current;
+            var controls = context.Site.Features.Concat(context.Web.Features)
+                .Select(f => Administration.SPFarm.Local.FeatureDefinitions[f.DefinitionId]).Where(d => d != null)
+                .SelectMany(d => d.GetElementDefinitions(System.Globalization.CultureInfo.InvariantCulture))
+                .Where(x => x.ElementType == "Control" && x.XmlDefinition.Attributes["Id"]?.Value == ControlId && x.XmlDefinition.Attributes["ControlSrc"] != null)
+                .OrderBy(x => int.TryParse(x.XmlDefinition.Attributes["Sequence"]?.Value, out int n) ? n : 0);
+            foreach (var control in controls)
+                Controls.Add(Page.LoadControl(control.XmlDefinition.Attributes["ControlSrc"].Value));
+        }
     }
 }

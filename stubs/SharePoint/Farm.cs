@@ -64,7 +64,8 @@ namespace Microsoft.SharePoint.Administration
                     Directory.CreateDirectory(Path.GetDirectoryName(FarmFile));
                     string tmp = FarmFile + "." + Guid.NewGuid().ToString("N");
                     File.WriteAllText(tmp, JsonConvert.SerializeObject(farm, settings));
-                    WithRetry(() => { File.Copy(tmp, FarmFile, true); File.Delete(tmp); return 0; });
+                    // a rename, so that another process never reads half a file
+                    WithRetry(() => { if (File.Exists(FarmFile)) File.Replace(tmp, FarmFile, null); else File.Move(tmp, FarmFile); return 0; });
                 }
                 finally { mutex.ReleaseMutex(); }
             }

@@ -37,6 +37,10 @@ namespace Microsoft.SharePoint
         public string ReceiverClass { get; }
         internal List<XElement> Elements { get; }
 
+        /// <summary>The elements of the feature's element manifests.</summary>
+        public SPElementDefinitionCollection GetElementDefinitions(System.Globalization.CultureInfo culture)
+            => new SPElementDefinitionCollection(Elements.SelectMany(e => e.Elements()).Select(e => new SPElementDefinition(e)));
+
         internal static IEnumerable<SPFeatureDefinition> All
         {
             get
@@ -85,6 +89,25 @@ namespace Microsoft.SharePoint
             }
             return true;
         }
+    }
+
+    public class SPElementDefinition
+    {
+        internal SPElementDefinition(XElement element)
+        {
+            ElementType = element.Name.LocalName;
+            var document = new System.Xml.XmlDocument();
+            document.LoadXml(element.ToString());
+            XmlDefinition = document.DocumentElement;
+        }
+
+        public string ElementType { get; }
+        public System.Xml.XmlNode XmlDefinition { get; }
+    }
+
+    public class SPElementDefinitionCollection : List<SPElementDefinition>
+    {
+        internal SPElementDefinitionCollection(IEnumerable<SPElementDefinition> elements) : base(elements) { }
     }
 
     /// <summary>The feature definitions installed in the hive.</summary>

@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+/// <summary>The stand-in web host (README's start command, without its build) on the tests' farm file and site URL.</summary>
+public class WebHost : IDisposable
+{
+    readonly Process host;
+    public readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromMinutes(2) };
+
+    public WebHost()
+    {
+        string repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        var start = new ProcessStartInfo("bash", "stubs/SharePoint.Web/host.sh --no-build") { WorkingDirectory = repository, RedirectStandardOutput = true };
+        start.Environment["SP_HIVE"] = Path.Combine(repository, "build/hive");
+        host = Process.Start(start);
+        for (int i = 0; ; i++)
+        {
+            try
+            {
+                if (Client.GetAsync(TestFarm.Url + "/_layouts/15/TermManager/UploadOntologyErrorHandler.aspx").Result.IsSuccessStatusCode)
+                    break;
+            }
+            catch (AggregateException) when (i < 120) { }
+            Thread.Sleep(500);
+        }
+    }
+
+    public string Get(string path) => Client.GetStringAsync(TestFarm.Url + path).Result;
+
+    /// <summary>Calls a page method of TermManagerAjax.aspx and returns the JSON string it answers.</summary>
+    public string Ajax(string method, string json)
+    {
+        var response = Client.PostAsync(TestFarm.Url + "/_layouts/15/TermManager/TermManagerAjax.aspx/" + method,
+            new StringContent(json, Encoding.UTF8, "application/json")).Result;
+        return (string)Newtonsoft.Json.Linq.JObject.Parse(response.Content.ReadAsStringAsync().Result)["d"];
+    }
+
+    public void Dispose()
+    {
+        Process.Start("kill", "-TERM " + host.Id).WaitForExit();
+        host.WaitForExit(10000);
+    }
+}
+
+[CollectionDefinition("web")]
+public class WebCollection : ICollectionFixture<WebHost> { }
