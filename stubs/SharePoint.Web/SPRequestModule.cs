@@ -1,10 +1,19 @@
 // Stand-in for SharePoint Server 2013's web layer (not SharePoint): the request module that gives
 // each request its SPContext (site, web, and the list a List or ListId query value names) and the
-// web's language as the thread's culture and UI culture.
+// web's language as the thread's culture and UI culture. It also answers ASP.NET AJAX page method
+// calls (POST Page.aspx/method, a JSON object of the arguments, answer {"d": result}), choosing
+// among overloads by the argument names, which Mono's ScriptModule can't.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Web;
+using System.Web.Compilation;
+using System.Web.Script.Serialization;
+using System.Web.Services;
 
 namespace Microsoft.SharePoint.ApplicationRuntime
 {
@@ -12,18 +21,38 @@ namespace Microsoft.SharePoint.ApplicationRuntime
     {
         public void Init(HttpApplication application)
         {
-            application.PreRequestHandlerExecute += (sender, e) =>
+            application.PostMapRequestHandler += (sender, e) =>
             {
-                HttpRequest request = ((HttpApplication)sender).Request;
-                SPWeb web = new SPSite(request.Url.AbsoluteUri).OpenWeb();
-                SPContext context = SPContext.GetContext(web);
-                string list = request.QueryString["ListId"] ?? request.QueryString["List"];
-                if (Guid.TryParse(list, out Guid listId))
-                    foreach (SPList candidate in web.Lists)
-                        if (candidate.ID == listId) context.List = candidate;
-                SPContext.Current = context;
-                Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo((int)web.Language);
+                HttpContext http = ((HttpApplication)sender).Context;
+                if (http.Request.HttpMethod != "POST" || !http.Request.ContentType.StartsWith("application/json") || http.Request.PathInfo.Length < 2)
+                    return;
+                SetContext(http.Request);
+                var json = new JavaScriptSerializer();
+                var arguments = json.Deserialize<Dictionary<string, object>>(new StreamReader(http.Request.InputStream).ReadToEnd()) ?? new Dictionary<string, object>();
+                MethodInfo method = BuildManager.GetCompiledType(http.Request.FilePath).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
+                    .FirstOrDefault(m => m.Name == http.Request.PathInfo.Substring(1) && m.IsDefined(typeof(WebMethodAttribute), false)
+                        && m.GetParameters().Select(p => p.Name).OrderBy(n => n).SequenceEqual(arguments.Keys.OrderBy(n => n)));
+                if (method == null)
+                    throw new HttpException(404, "No page method " + http.Request.PathInfo + " takes these arguments.");
+                object result = method.Invoke(null, method.GetParameters()
+                    .Select(p => Convert.ChangeType(arguments[p.Name], p.ParameterType, CultureInfo.InvariantCulture)).ToArray());
+                http.Response.ContentType = "application/json";
+                http.Response.Write(json.Serialize(new Dictionary<string, object> { { "d", result } }));
+                ((HttpApplication)sender).CompleteRequest();
             };
+            application.PreRequestHandlerExecute += (sender, e) => SetContext(((HttpApplication)sender).Request);
+        }
+
+        static void SetContext(HttpRequest request)
+        {
+            SPWeb web = new SPSite(request.Url.AbsoluteUri).OpenWeb();
+            SPContext context = SPContext.GetContext(web);
+            string list = request.QueryString["ListId"] ?? request.QueryString["List"];
+            if (Guid.TryParse(list, out Guid listId))
+                foreach (SPList candidate in web.Lists)
+                    if (candidate.ID == listId) context.List = candidate;
+            SPContext.Current = context;
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo((int)web.Language);
         }
 
         public void Dispose() { }

@@ -65,3 +65,15 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 }
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>
+    /// Mono's ListBox throws from GetSelectedIndices when it has no items; web.config maps every
+    /// asp:ListBox to this one.
+    /// </summary>
+    public class MonoListBox : System.Web.UI.WebControls.ListBox
+    {
+        public override int[] GetSelectedIndices() => Items.Count == 0 ? new int[0] : base.GetSelectedIndices();
+    }
+}

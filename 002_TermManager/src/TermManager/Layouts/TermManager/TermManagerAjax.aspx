@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="TermManager.Layouts.TermManager.TermManagerAjax" %>
