@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -38,6 +42,24 @@ public class WebHost : IDisposable
         var response = Client.PostAsync(TestFarm.Url + "/_layouts/15/TermManager/TermManagerAjax.aspx/" + method,
             new StringContent(json, Encoding.UTF8, "application/json")).Result;
         return (string)Newtonsoft.Json.Linq.JObject.Parse(response.Content.ReadAsStringAsync().Result)["d"];
+    }
+
+    /// <summary>
+    /// Posts a page back as a browser would: the hidden fields of the last HTML (__VIEWSTATE, ...)
+    /// plus the given form fields (control name = value). Returns the new HTML.
+    /// </summary>
+    public string PostBack(string path, string html, params (string name, string value)[] fields)
+    {
+        var form = new List<KeyValuePair<string, string>>();
+        foreach (Match hidden in Regex.Matches(html, "<input[^>]*type=\"hidden\"[^>]*>"))
+        {
+            string name = Regex.Match(hidden.Value, "name=\"([^\"]*)\"").Groups[1].Value;
+            if (name != "" && !fields.Any(x => x.name == name))
+                form.Add(new KeyValuePair<string, string>(name, WebUtility.HtmlDecode(Regex.Match(hidden.Value, "value=\"([^\"]*)\"").Groups[1].Value)));
+        }
+        form.AddRange(fields.Select(x => new KeyValuePair<string, string>(x.name, x.value)));
+        var response = Client.PostAsync(TestFarm.Url + path, new FormUrlEncodedContent(form)).Result;
+        return response.Content.ReadAsStringAsync().Result;
     }
 
     public void Dispose()
