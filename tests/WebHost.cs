@@ -49,6 +49,10 @@ public class WebHost : IDisposable
     /// plus the given form fields (control name = value). Returns the new HTML.
     /// </summary>
     public string PostBack(string path, string html, params (string name, string value)[] fields)
+        => Send(path, html, null, fields).Content.ReadAsStringAsync().Result;
+
+    /// <summary>The same, answering the response (a download's headers); a file (field, file name, content) makes it multipart.</summary>
+    public HttpResponseMessage Send(string path, string html, (string name, string fileName, string content)? file, params (string name, string value)[] fields)
     {
         var form = new List<KeyValuePair<string, string>>();
         foreach (Match hidden in Regex.Matches(html, "<input[^>]*type=\"hidden\"[^>]*>"))
@@ -58,8 +62,16 @@ public class WebHost : IDisposable
                 form.Add(new KeyValuePair<string, string>(name, WebUtility.HtmlDecode(Regex.Match(hidden.Value, "value=\"([^\"]*)\"").Groups[1].Value)));
         }
         form.AddRange(fields.Select(x => new KeyValuePair<string, string>(x.name, x.value)));
-        var response = Client.PostAsync(TestFarm.Url + path, new FormUrlEncodedContent(form)).Result;
-        return response.Content.ReadAsStringAsync().Result;
+        HttpContent content = new FormUrlEncodedContent(form);
+        if (file is (string field, string fileName, string text))
+        {
+            var multipart = new MultipartFormDataContent();
+            foreach (var x in form)
+                multipart.Add(new StringContent(x.Value), "\"" + x.Key + "\"");
+            multipart.Add(new StringContent(text), "\"" + field + "\"", "\"" + fileName + "\"");
+            content = multipart;
+        }
+        return Client.PostAsync(TestFarm.Url + path, content).Result;
     }
 
     public void Dispose()

@@ -411,9 +411,7 @@ namespace TermManager.Layouts.TermManager
 
                 if (termSet != null)
                 {
-                    // Only the term set's top-level Terms are imported here, while the CSV export
-                    // uses GetAllTerms.
-                    foreach (var term in termSet.Terms)
+                    foreach (var term in termSet.GetAllTerms())
                     {
                         // First throws InvalidOperationException if a term has no default label;
                         // the import handler reports that message.
