@@ -842,6 +842,8 @@ namespace TermManager.Layouts.TermManager
 
                     termStore.CommitAll();
                 }
+                term.Delete();
+                termStore.CommitAll();
 
                 StringWriter stringWriter = new StringWriter();
                 JsonSerializer js = new JsonSerializer();
