@@ -56,7 +56,7 @@ pl:oak a skos:Concept ; skos:inScheme pl:scheme ; skos:broader pl:tree ; skos:pr
         }
     }
     public static TermStore Store => new TaxonomySession(TestFarm.Site()).TermStores[0];
-    public static Group Group => Store.Groups.First(x => x.Name == GroupName);
+    public static Group Group { get { string name = GroupName; return Store.Groups.First(x => x.Name == name); } }
     public static Term Term(string name) => Group.TermSets.SelectMany(x => x.GetAllTerms()).First(x => x.Name == name);
     public static SPList Library => TestFarm.Site().RootWeb.Lists["Ontologies"];
 }

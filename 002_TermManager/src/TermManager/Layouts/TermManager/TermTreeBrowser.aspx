@@ -9,7 +9,7 @@
     <tr>
       <td valign="top">
         <WebPartPages:WebPartZone ID="CenterLeftColumn" runat="server">
-          <ZoneTemplate><TermTreeView:TermTreeView ID="TermTreeViewUserControl" runat="server" /></ZoneTemplate>
+          <ZoneTemplate><TermTreeView:TermTreeView ID="TermTreeViewUserControl" DoPostbackOnSelect="true" runat="server" /></ZoneTemplate>
         </WebPartPages:WebPartZone>
       </td>
       <td valign="top">
