@@ -89,8 +89,6 @@ namespace Microsoft.Office.Server.Search.Administration
         SearchServiceApplicationProxy() { }
         internal SearchServiceApplicationProxy(string name) { Id = Guid.NewGuid(); DisplayName = name; }
 
-        public string Name => DisplayName;
-
         internal void Save() => FarmData.Save(f => f.SearchProxies.First(p => p.Id == Id).keywords = keywords);
     }
 

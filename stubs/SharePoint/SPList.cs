@@ -98,8 +98,6 @@ namespace Microsoft.SharePoint
 
         public SPList this[Guid uniqueID] => GetList(uniqueID, true);
 
-        public SPList TryGetList(string listTitle) => web.lists.FirstOrDefault(l => l.Title == listTitle);
-
         public SPList GetList(Guid uniqueID, bool fetchMetadata) => web.lists.FirstOrDefault(l => l.ID == uniqueID)
             ?? throw new SPException("List does not exist. The page you selected contains a list that does not exist.");
 

@@ -47,8 +47,6 @@ namespace Microsoft.SharePoint.Taxonomy
         public ReadOnlyCollection<int> Languages => languages.AsReadOnly();
         public GroupCollection Groups => new GroupCollection(groups);
 
-        public void AddLanguage(int lcid) { if (!languages.Contains(lcid)) languages.Add(lcid); }
-
         public Group CreateGroup(string name) => CreateGroup(name, Guid.NewGuid());
 
         public Group CreateGroup(string name, Guid groupId)
@@ -70,9 +68,6 @@ namespace Microsoft.SharePoint.Taxonomy
 
         public TermCollection GetTerms(string termLabel, bool trimUnavailable)
             => new TermCollection(AllTerms.Where(t => t.HasLabel(termLabel, WorkingLanguage)).ToList());
-
-        public TermCollection GetTermsWithCustomProperty(string customPropertyName, bool trimUnavailable)
-            => new TermCollection(AllTerms.Where(t => t.customProperties.ContainsKey(customPropertyName)).ToList());
 
         public TermCollection GetTermsWithCustomProperty(string customPropertyName, string customPropertyValue, bool trimUnavailable)
             => new TermCollection(AllTerms.Where(t => t.customProperties.TryGetValue(customPropertyName, out string v) && v == customPropertyValue).ToList());
@@ -191,7 +186,6 @@ namespace Microsoft.SharePoint.Taxonomy
     {
         [JsonProperty] internal List<Label> labels = new List<Label>();
         [JsonProperty] Dictionary<int, string> descriptions = new Dictionary<int, string>();
-        [JsonProperty] internal Dictionary<string, string> localCustomProperties = new Dictionary<string, string>();
 
         Term() { }
 
@@ -227,16 +221,9 @@ namespace Microsoft.SharePoint.Taxonomy
 
         public Term Parent { get; private set; }
         public TermSet TermSet { get; private set; }
-        public bool IsRoot => Parent == null;
         public int TermsCount => terms.Count;
         public LabelCollection Labels => new LabelCollection(labels);
-        public ReadOnlyDictionary<string, string> LocalCustomProperties => new ReadOnlyDictionary<string, string>(localCustomProperties);
-
-        public void SetLocalCustomProperty(string name, string value) { localCustomProperties[name] = value; Touch(); }
-
         public string GetDefaultLabel(int lcid) => labels.FirstOrDefault(l => l.Language == lcid && l.IsDefaultForLanguage)?.Value;
-
-        public LabelCollection GetAllLabels(int lcid) => new LabelCollection(labels.Where(l => l.Language == lcid).ToList());
 
         /// <summary>Adds a label; a new default label for a language makes the old one a synonym.</summary>
         public Label CreateLabel(string labelName, int lcid, bool isDefault)
