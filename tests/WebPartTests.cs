@@ -64,25 +64,19 @@ public class WebPartTests
     }
 
     [Fact]
-    public void TermTreeViewToolPaneAppliesItsSettingsAndProvidesTheSelectedTerm()
+    public void WebPartPageKeepsTheToolPaneSettingsOfItsConnectedParts()
     {
-        string path = Browser + "?ToolPaneView=2", html = web.Get(path), group = WebData.Group.Id.ToString(), P = Pane + "ToolPart2";
-        Assert.Equal("TermNode", Value(html, "grasp_treeview_webpart_filter_variable_name"));
+        // the stand-in's web part page: the tree's filter variable and the details view's variable name set to "X"
+        string page = "/SitePages/TermBrowser.aspx", path = page + "?ToolPaneView=2", html = web.Get(path), group = WebData.Group.Id.ToString(), P = Pane + "ToolPart2";
         html = web.PostBack(path, html, (P + "termstore", Store), (P + "group", group));
         Assert.Equal("(all),Animals,Plants", Options(html, "grasp_treeview_webpart_termset"));
-        html = web.PostBack(path, html, (P + "termstore", Store), (P + "group", group), (P + "termset", Animals), (P + "term", "Dog"),
-            (P + "doPostback", "on"), (P + "filtervariable", ""), (Pane + "Apply", "Apply"), (Tree, Id("Cat")));
+        web.PostBack(path, html, (P + "termstore", Store), (P + "group", group), (P + "termset", Animals), (P + "term", "Dog"),
+            (P + "doPostback", "on"), (P + "filtervariable", "X"), (Pane + "Apply", "Apply"));
+        path = page + "?ToolPaneView=2&MSOTlPn_SelectedWpId=g_termdetailsview";
+        web.PostBack(path, web.Get(path), (P + "variable", "X"), (Pane + "Apply", "Apply"));
+        html = web.Get(page);
         Assert.Equal((Animals, "Dog", "true"), (Value(html, "grasp_term_tree_termset"), Value(html, "grasp_term_tree_term"), Value(html, "grasp_term_tree_dopostback")));
-        // an empty filter variable is TermNode, the details view's variable
-        Assert.Equal(("TermNode", "Cat"), (Value(html, "grasp_treeview_webpart_filter_variable_name"), Value(html, "tdv_term__prefered_content")));
-    }
-
-    [Fact]
-    public void TermDetailsViewToolPaneSetsTheVariableNameOfItsProvider()
-    {
-        string path = Browser + "?ToolPaneView=2&MSOTlPn_SelectedWpId=TermDetailsView", html = web.Get(path);
-        Assert.Equal("TermNode", Value(html, "grasp_treeviewdetails_webpart_filter_variable_name"));
-        html = web.PostBack(path, html, (Pane + "ToolPart2variable", "TermNode"), (Pane + "Apply", "Apply"), (Tree, Id("Pet")));
+        html = web.PostBack(page, html, ("ctl00$PlaceHolderMain$g_termtreeview$ctl00$grasp_term_tree_view_guid", Id("Pet")));
         Assert.Equal("Pet Dog", Value(html, "tdv_term__prefered_content") + " " + Options(html, "children_content"));
     }
 

@@ -74,7 +74,8 @@ namespace Microsoft.SharePoint.WebPartPages
 
     /// <summary>
     /// The tool pane the web part manager opens for ToolPaneView=2: the selected web part's tool
-    /// parts, and Apply, which calls every part's ApplyChanges and then its SyncChanges.
+    /// parts, and Apply, which calls every part's ApplyChanges and then its SyncChanges, and stores
+    /// the web part's shared properties.
     /// </summary>
     public sealed class ToolPane : WebControl, INamingContainer
     {
@@ -105,6 +106,7 @@ namespace Microsoft.SharePoint.WebPartPages
             {
                 foreach (ToolPart part in parts) part.ApplyChanges();
                 foreach (ToolPart part in parts) part.SyncChanges();
+                ((SPWebPartManager)Parent).SaveProperties(SelectedWebPart);
             };
             Controls.Add(Apply);
         }

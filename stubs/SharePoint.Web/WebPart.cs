@@ -15,6 +15,9 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public virtual string Title { get; set; } = "";
 
+        /// <summary>Set when the part failed as its connection's consumer: shown in place of its content.</summary>
+        public string ConnectErrorMessage { get; internal set; }
+
         /// <summary>As ASP.NET's Part: reading the children creates them first.</summary>
         public override ControlCollection Controls
         {
@@ -36,7 +39,8 @@ namespace Microsoft.SharePoint.WebPartPages
             writer.Write("<div class=\"ms-webpart-chrome\">");
             if (!string.IsNullOrWhiteSpace(Title))
                 writer.Write("<h2 class=\"ms-webpart-titleText\">" + HttpUtility.HtmlEncode(Title) + "</h2>");
-            base.Render(writer);
+            if (ConnectErrorMessage == null) base.Render(writer);
+            else writer.Write("<div class=\"ms-error\">Web Part Error: " + HttpUtility.HtmlEncode(ConnectErrorMessage) + "</div>");
             writer.Write("</div>");
         }
     }

@@ -6,10 +6,12 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
+using Microsoft.SharePoint;
 using SharePointWebPart = Microsoft.SharePoint.WebPartPages.WebPart;
 
 namespace System.Web.UI.WebControls.WebParts
@@ -75,8 +77,14 @@ namespace System.Web.UI.WebControls.WebParts
         public SharePointWebPart this[int index] => (SharePointWebPart)InnerList[index];
     }
 
+    /// <summary>A connection; a page's kept one names its parts and points by ID.</summary>
     public class WebPartConnection
     {
+        public string ID { get; set; }
+        public string ProviderID { get; set; }
+        public string ProviderConnectionPointID { get; set; }
+        public string ConsumerID { get; set; }
+        public string ConsumerConnectionPointID { get; set; }
         public SharePointWebPart Provider { get; internal set; }
         public ProviderConnectionPoint ProviderConnectionPoint { get; internal set; }
         public SharePointWebPart Consumer { get; internal set; }
@@ -99,8 +107,10 @@ namespace System.Web.UI.WebControls.WebParts
             Page.Items[typeof(WebPartManager)] = this;
             Page.LoadComplete += (sender, args) =>
             {
+                // a consumer that fails shows the error in its place, and the rest of the page still works
                 foreach (WebPartConnection c in connections)
-                    c.ConsumerConnectionPoint.SetObject(c.Consumer, c.ProviderConnectionPoint.GetObject(c.Provider));
+                    try { c.ConsumerConnectionPoint.SetObject(c.Consumer, c.ProviderConnectionPoint.GetObject(c.Provider)); }
+                    catch (TargetInvocationException ex) { c.Consumer.ConnectErrorMessage = ex.InnerException.Message; }
             };
         }
 
@@ -145,9 +155,26 @@ namespace Microsoft.SharePoint.WebPartPages
     {
     }
 
-    /// <summary>The web part manager; opens the tool pane for ToolPaneView=2, on the web part named by MSOTlPn_SelectedWpId (else the first).</summary>
+    /// <summary>
+    /// The web part manager. Before the Load phase it sets each web part's stored shared properties
+    /// (saved by the tool pane's Apply, per page and web part ID) and connects the parts the page's
+    /// SPWebPartConnections name; it opens the tool pane for ToolPaneView=2, on the web part named
+    /// by MSOTlPn_SelectedWpId (else the first).
+    /// </summary>
+    [ParseChildren(true)]
     public class SPWebPartManager : WebPartManager
     {
+        [PersistenceMode(PersistenceMode.InnerProperty)]
+        public List<SPWebPartConnection> SPWebPartConnections { get; } = new List<SPWebPartConnection>();
+
+        static IEnumerable<PropertyDescriptor> Stored(WebPart part) => TypeDescriptor.GetProperties(part).Cast<PropertyDescriptor>()
+            .Where(p => p.Attributes[typeof(WebPartStorageAttribute)] != null);
+
+        string Key(WebPart part) => Page.Request.Path + "#" + part.ID;
+
+        internal void SaveProperties(WebPart part) => SPContext.Current.Web.SaveWebPartProperties(Key(part),
+            Stored(part).ToDictionary(p => p.Name, p => p.Converter.ConvertToInvariantString(p.GetValue(part))));
+
         public SPWebPartConnection SPConnectWebParts(WebPart provider, ProviderConnectionPoint providerConnectionPoint,
             WebPart consumer, ConsumerConnectionPoint consumerConnectionPoint)
         {
@@ -167,8 +194,18 @@ namespace Microsoft.SharePoint.WebPartPages
             base.OnInit(e);
             Page.InitComplete += (sender, args) =>
             {
-                if (Page.Request.QueryString["ToolPaneView"] != "2") return;
                 var parts = WebParts.Cast<WebPart>().ToList();
+                foreach (WebPart part in parts)
+                    if (SPContext.Current.Web.webPartProperties.TryGetValue(Key(part), out var values))
+                        foreach (PropertyDescriptor p in Stored(part).Where(p => values.ContainsKey(p.Name)))
+                            p.SetValue(part, p.Converter.ConvertFromInvariantString(values[p.Name]));
+                foreach (SPWebPartConnection c in SPWebPartConnections)
+                {
+                    WebPart provider = parts.First(p => p.ID == c.ProviderID), consumer = parts.First(p => p.ID == c.ConsumerID);
+                    SPConnectWebParts(provider, GetProviderConnectionPoints(provider)[c.ProviderConnectionPointID],
+                        consumer, GetConsumerConnectionPoints(consumer)[c.ConsumerConnectionPointID]);
+                }
+                if (Page.Request.QueryString["ToolPaneView"] != "2") return;
                 WebPart selected = parts.FirstOrDefault(p => p.ID == Page.Request[ToolPane.SelectedWebPartKey]) ?? parts.FirstOrDefault();
                 if (selected != null) Controls.Add(new ToolPane(selected) { ID = "ToolPane" });
             };

@@ -97,6 +97,8 @@ namespace Microsoft.SharePoint
         [JsonProperty] internal List<SPField> fields = new List<SPField>();
         [JsonProperty] internal List<SPContentType> contentTypes = new List<SPContentType>();
         [JsonProperty] internal List<SPFeature> features = new List<SPFeature>();
+        /// <summary>Stand-in only: the shared properties of the web parts on this web's pages, by page path and web part ID.</summary>
+        [JsonProperty] internal Dictionary<string, Dictionary<string, string>> webPartProperties = new Dictionary<string, Dictionary<string, string>>();
 
         SPWeb() { }
 
@@ -121,6 +123,12 @@ namespace Microsoft.SharePoint
         public SPFeatureCollection Features => new SPFeatureCollection(features, this, f => Persisted(f).features = features);
 
         internal SPWeb Persisted(FarmData farm) => farm.Site(Site.ID).RootWeb;
+
+        internal void SaveWebPartProperties(string key, Dictionary<string, string> properties)
+        {
+            webPartProperties[key] = properties;
+            FarmData.Save(f => Persisted(f).webPartProperties[key] = properties);
+        }
 
         /// <summary>The item whose file has this server-relative or absolute URL.</summary>
         public SPListItem GetListItem(string strUrl)
