@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.SharePoint.Taxonomy;
+using Newtonsoft.Json;
 using Xunit;
 
 /// <summary>Jobs 17 and 19 to 23: the tagging rule and term select dialogs, the term tree browser and its web parts.</summary>
@@ -61,6 +63,20 @@ public class WebPartTests
             ("ctl00$PlaceHolderMain$TermDetailsView$ctl00$tdv_language_selector", "1031"), (Tree, Id("Dog")));
         Assert.Equal("Hund Mammal,Pet Cat", $"{Value(html, "tdv_term__prefered_content")} {Options(html, "parents_content")} {Options(html, "related_content")}");
         Assert.Contains("<td>taggingrule</td><td>dog OR hound</td>", html);
+    }
+
+    [Fact]
+    public void TermDetailsLeaveOutAdditionalParentsAndRelatedTermsThatWereDeleted()
+    {
+        TermStore store = WebData.Store;
+        TermSet set = TestFarm.NewTermSet(store);
+        Term a = set.CreateTerm("A", 1033), b = set.CreateTerm("B", 1033), c = set.CreateTerm("C", 1033);
+        store.CommitAll();
+        web.Ajax("updateParentTerms", JsonConvert.SerializeObject(new { termStoreId = Store, termId = c.Id, parentGuidAsList = a.Id + ";" + b.Id }));
+        web.Ajax("updateRelatedTerms", JsonConvert.SerializeObject(new { termStoreId = Store, termId = c.Id, relatedGuidAsList = a.Id + ";" + b.Id }));
+        web.Ajax("deleteTerm", JsonConvert.SerializeObject(new { termStoreId = Store, termId = a.Id }));
+        string html = web.Get(Browser + $"?termstore={Store}&group={set.Group.Id}&termset={set.Id}&term={c.Id}");
+        Assert.Equal("C (none),B B", $"{Value(html, "tdv_term__prefered_content")} {Options(html, "parents_content")} {Options(html, "related_content")}");
     }
 
     [Fact]

@@ -219,8 +219,10 @@ namespace TermManager.TermDetailsView
             {
                 string guidString = parentGuid;
                 Term parentTerm = getTerm(termStore, guidString);
-                // Unlike the child loop, a GUID that does not resolve gives a null term here.
-                tdv_parents_content.Items.Add(parentTerm.Name);
+                if (parentTerm != null)
+                {
+                    tdv_parents_content.Items.Add(parentTerm.Name);
+                }
             }
             // ---------------------------------------------------------------------
 
@@ -230,7 +232,10 @@ namespace TermManager.TermDetailsView
             {
                 string guidString = relatedGuid;
                 Term relatedTerm = getTerm(termStore, guidString);
-                tdv_related_content.Items.Add(relatedTerm.Name);
+                if (relatedTerm != null)
+                {
+                    tdv_related_content.Items.Add(relatedTerm.Name);
+                }
             }
             // ---------------------------------------------------------------------
 
