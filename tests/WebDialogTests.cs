@@ -1,9 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Server.Search.Administration;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Taxonomy;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>Jobs 11 to 16: the delegate control and the import, export, synonym and dictionary dialogs.</summary>
@@ -135,6 +138,28 @@ public class WebDialogTests
         html = web.PostBack(page, html, scope.Concat(Options(html, "tss_basket").Select(x => (P + "tss_basket", x.value))).Append((P + "tss_removetermset", "Remove")).ToArray());
         Assert.Empty(Options(html, "tss_basket"));
         Assert.False(WebData.Group.TermSets.First(x => x.Name == "Animals").CustomProperties.ContainsKey("ssa_" + proxy.Id));
+    }
+
+    [Fact]
+    public void SynonymsAreImportedIntoTheChosenSearchServiceOnly()
+    {
+        // a second search service application proxy, written into the test farm's file as the stand-in keeps its proxies
+        string file = Environment.GetEnvironmentVariable("SP_FARM_FILE"), proxy = Guid.NewGuid().ToString();
+        JObject farm = JObject.Parse(File.ReadAllText(file));
+        ((JArray)farm["SearchProxies"]).Add(new JObject { ["keywords"] = new JArray(), ["Id"] = proxy, ["DisplayName"] = "Second Search" });
+        File.WriteAllText(file, farm.ToString());
+        TermStore store = WebData.Store;
+        TermSet set = TestFarm.NewTermSet(store);
+        set.CreateTerm("Truck", 1033).CreateLabel("Lorry", 1033, false);
+        store.CommitAll();
+        string page = Pages + "ExportSynonymsDialog.aspx";
+        var scope = new[] { (P + "ts_dialog_search_proxies", proxy), (P + "ts_dialog_termstore_name", Store), (P + "ts_dialog_group_name", set.Group.Name) };
+        string html = Cascade(page, web.Get(page), scope);
+        html = web.PostBack(page, html, scope.Append((P + "ts_dialog_termsets_name", Value(html, "ts_dialog_termsets_name", "Set"))).Append((P + "tss_addtermset", "Add")).ToArray());
+        Assert.Contains("Import successful!", web.PostBack(page, html, scope.Append((P + "tss_importsynonyms", "Import")).ToArray()));
+        var proxies = SPFarm.Local.ServiceProxies.GetValue<SearchQueryAndSiteSettingsServiceProxy>().ApplicationProxies;
+        Assert.Equal("Lorry", new Keywords(proxies.Single(x => x.Id.ToString() == proxy), new Uri(TestFarm.Url)).AllKeywords["Truck"].Synonyms.Single().Term);
+        Assert.Throws<ArgumentException>(() => new Keywords(proxies.First(), new Uri(TestFarm.Url)).AllKeywords["Truck"]);
     }
 
     [Fact]

@@ -393,7 +393,7 @@ namespace TermManager.Layouts.TermManager
         {
             var farm = SPFarm.Local;
             var ssaServiceProxy = farm.ServiceProxies.GetValue<SearchQueryAndSiteSettingsServiceProxy>();
-            var ssaServiceApp = (SearchServiceApplicationProxy)ssaServiceProxy.ApplicationProxies.FirstOrDefault();
+            var ssaServiceApp = (SearchServiceApplicationProxy)ssaServiceProxy.ApplicationProxies.FirstOrDefault(x => x.Id.ToString() == ts_dialog_search_proxies.SelectedValue);
 
             var keywords = new Keywords(ssaServiceApp, new Uri(SPContext.Current.Site.Url));
             var keywordColl = keywords.AllKeywords;
