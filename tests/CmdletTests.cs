@@ -107,6 +107,8 @@ public class CmdletTests
         Shell($"Push-GraspImportOntologyFileIntoTermStore -File '{ImporterTests.Write(ImporterTests.Animals, ".ttl")}' -TermStore 'Managed Metadata Service' -Group {group}");
         string output = Path.Combine(TestFarm.Root, NewName() + ".rdf");
         Shell($"Push-GraspExportOntologyFromTermStore -File '{output}' -TermStore 'Managed Metadata Service' -Group {group}");
+        Assert.ThrowsAny<Exception>(() => Shell($"Push-GraspExportOntologyFromTermStore -File '{output}.bad' -TermStore 'Managed Metadata Service' -Group {group} -Termset NoSuchSet"));
+        Assert.False(File.Exists(output + ".bad"));
         Shell($"Push-GraspImportOntologyFileIntoTermStore -File '{output}' -TermStore 'Managed Metadata Service' -Group {copy}");
         Group back = ImporterTests.GroupOf(copy);
         Assert.Equal(5, back.TermSets.Single().GetAllTerms().Count);

@@ -58,8 +58,10 @@ namespace Grasp.ServiceLibrary.Data
 
         public void exportTaxonomyAsSKOS(string path, FORMAT format, bool exportAvailableForTagging, bool exportGuid, bool exportCreationDate, bool exportCreator, bool exportModificationDate)
         {
-            using (Stream stream = File.Create(path))
-                exportTaxonomyAsSKOS(stream, format, exportAvailableForTagging, exportGuid, exportCreationDate, exportCreator, exportModificationDate);
+            // the file is created only once the ontology is made, so a failed export leaves none
+            var ontology = new MemoryStream();
+            exportTaxonomyAsSKOS(ontology, format, exportAvailableForTagging, exportGuid, exportCreationDate, exportCreator, exportModificationDate);
+            File.WriteAllBytes(path, ontology.ToArray());
         }
 
         /// <summary>Writes the ontology to the stream and leaves it open.</summary>
