@@ -24,6 +24,10 @@ namespace Microsoft.SharePoint.Administration
     {
         public static SPWebService ContentService => new SPWebService();
         public IEnumerable<SPWebApplication> WebApplications => new[] { new SPWebApplication() };
+
+        /// <summary>The features with this id active on the site collections or their webs.</summary>
+        public SPFeatureQueryResultCollection QueryFeatures(Guid featureId) => new SPFeatureQueryResultCollection(WebApplications
+            .SelectMany(a => a.Sites).SelectMany(s => new[] { s.Features[featureId], s.RootWeb.Features[featureId] }).Where(f => f != null));
     }
 
     public class SPWebApplication

@@ -61,7 +61,7 @@ namespace Microsoft.SharePoint
         {
             SPFeatureDefinition definition = All.FirstOrDefault(d => d.Id == featureId);
             if (definition?.ReceiverClass != null)
-                e(Create<SPFeatureReceiver>(definition.ReceiverClass, definition.ReceiverAssembly), new SPFeatureReceiverProperties { Feature = feature });
+                e(Create<SPFeatureReceiver>(definition.ReceiverClass, definition.ReceiverAssembly), new SPFeatureReceiverProperties { Feature = feature, Definition = definition });
         }
 
         /// <summary>
@@ -118,18 +118,20 @@ namespace Microsoft.SharePoint
 
         public SPFeatureDefinition this[Guid featureId] => SPFeatureDefinition.All.FirstOrDefault(d => d.Id == featureId);
 
-        /// <summary>Uninstalling: runs FeatureUninstalling where the feature is active, then deactivates it there.</summary>
+        /// <summary>
+        /// Uninstalling: runs FeatureUninstalling once, with the definition and no feature (as SharePoint does), then
+        /// deactivates the feature wherever it is active.
+        /// </summary>
         public void Remove(Guid featureId, bool force)
         {
+            SPFeatureDefinition.Run(featureId, null, (r, p) => r.FeatureUninstalling(p));
             foreach (SPSite stored in FarmData.Load().Sites)
             {
                 var site = new SPSite(stored.ID, SPUrlZone.Default);
                 foreach (SPFeatureCollection features in new[] { site.Features, site.RootWeb.Features })
                 {
                     SPFeature feature = features[featureId];
-                    if (feature == null) continue;
-                    SPFeatureDefinition.Run(featureId, feature, (r, p) => r.FeatureUninstalling(p));
-                    features.Remove(featureId, true);
+                    if (feature != null) features.Remove(featureId, true);
                 }
             }
         }

@@ -269,6 +269,13 @@ namespace Microsoft.SharePoint
     public class SPFeatureReceiverProperties
     {
         public SPFeature Feature { get; set; }
+        public SPFeatureDefinition Definition { get; set; }
+    }
+
+    /// <summary>The active features that a query found.</summary>
+    public class SPFeatureQueryResultCollection : List<SPFeature>
+    {
+        internal SPFeatureQueryResultCollection(IEnumerable<SPFeature> features) : base(features) { }
     }
 
     public enum SPEventReceiverStatus { Continue, CancelNoError, CancelWithError, CancelWithRedirectUrl }

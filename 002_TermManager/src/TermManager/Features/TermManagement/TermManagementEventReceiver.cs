@@ -24,8 +24,9 @@ namespace TermManager.Features.TermManagement
         {
             try
             {
-                SPSite site = (SPSite)properties.Feature.Parent;
-                Grasp.ServiceLibrary.Maintenance.Initialize.deleteOntologyMetdataCT(site);
+                // uninstalling hands no feature to the receiver: the sites where it is active are queried
+                foreach (SPFeature feature in SPWebService.ContentService.QueryFeatures(properties.Definition.Id))
+                    Grasp.ServiceLibrary.Maintenance.Initialize.deleteOntologyMetdataCT((SPSite)feature.Parent);
             }
             catch (Exception e)
             {

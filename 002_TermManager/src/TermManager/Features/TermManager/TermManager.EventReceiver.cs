@@ -35,8 +35,9 @@ namespace TermManager.Features.TermManager
         /// </summary>
         public override void FeatureUninstalling(SPFeatureReceiverProperties properties)
         {
-            var currentSite = (SPSite)properties.Feature.Parent;
-            Initialize.deleteOntologyMetdataCT(currentSite);
+            // uninstalling hands no feature to the receiver: the sites where it is active are queried
+            foreach (SPFeature feature in SPWebService.ContentService.QueryFeatures(properties.Definition.Id))
+                Initialize.deleteOntologyMetdataCT((SPSite)feature.Parent);
         }
     }          
 }
