@@ -46,10 +46,12 @@ public class WebAjaxTests
         string group = WebData.Group.Id.ToString();
         Assert.Equal("Animals,Plants", Titles(Call("getTermTreeRoot", new { groupId = group, termSetId = Empty, term = "" })["children"][0]));
         Assert.Equal("Animal", Titles(Call("getTermTreeRoot", new { groupId = group, termSetId = Animals, term = "" })["children"][0]));
+        // every group, one term set of a group that is not the first
+        Assert.Equal("A,B,C", Titles(Call("getTermTreeRoot", new { groupId = Empty, termSetId = NewTerms().a.TermSet.Id, term = "" })["children"][0]));
         Assert.Equal("Mammal,Pet", Titles(Call("getTermTreeRootWithoutGroup", new { termSetId = Animals, termId = Id("Animal") })));
         Assert.Equal("Dog", Titles(Call("getTermTreeChildren", new { termSetId = Empty, termId = Id("Pet") })));
         Assert.Equal("Cat", Titles(Call("getTermTreeChildrenPartition", new { termSetId = Empty, termId = Id("Mammal"), limit = 1, offset = 1 })));
-        JToken animal = Call("expandTermByPath", new { termSetId = Animals, termId = Id("Dog"), expandRootTerms = "false" })["children"][0];
+        JToken animal = Call("expandTermByPathWithoutGroup", new { termSetId = Animals, termId = Id("Dog"), expandRootTerms = "false" })["children"][0];
         Assert.Equal("Mammal,Pet", Titles(animal));
         Assert.True((bool)animal["children"][1]["children"][0]["activate"]);
         Assert.Equal(WebData.GroupName + "/Animals/Animal/Mammal/Dog",
@@ -112,7 +114,7 @@ public class WebAjaxTests
             ("getTermTreeRoot", new { groupId = Empty, termSetId = "bad", term = "" }),
             ("getTermTreeRootWithoutGroup", new { termSetId = Empty, termId = "bad" }),
             ("getTermTreeChildren", new { termSetId = Empty, termId = "bad" }),
-            ("expandTermByPath", new { termStoreId = "bad", termSetId = Empty, termId = Id("Dog"), expandRootTerms = "false" }),
+            ("expandTermByPathWithoutGroup", new { termStoreId = "bad", termSetId = Empty, termId = Id("Dog"), expandRootTerms = "false" }),
             ("searchTermTreeWithoutGroup", new { termSetId = "bad", termId = Empty, substring = "a" }),
             ("getParentTerms", new { termId = "bad" }),
             ("updateChildTerms", new { termId = "bad", childGuidAsList = "" }),
@@ -132,7 +134,7 @@ public class WebAjaxTests
     public void AnUnknownStoreIsTheFirstAndAnUnknownTermNoErrorForTheTreeAndTheTooltip()
     {
         Assert.Equal("Cat", Texts(Call("getRelatedTerms", new { termStoreId = "unknown", termId = Id("Dog") })));
-        Assert.Equal("TERM_NOT_EXISTS", (string)Call("expandTermByPath", new { termSetId = Empty, termId = Unknown, expandRootTerms = "false" })["error"]);
+        Assert.Equal("TERM_NOT_EXISTS", (string)Call("expandTermByPathWithoutGroup", new { termSetId = Empty, termId = Unknown, expandRootTerms = "false" })["error"]);
         Assert.Equal("TERM_NOT_EXISTS", (string)Call("getTermTreeRootWithoutGroup", new { termSetId = Animals, termId = Unknown })["error"]);
         Assert.Null(Call("getTermTooltip", new { termStoreName = Store, termId = Unknown }));
         Assert.Empty(Call("getMultipleRootNodes", new { termIds = Unknown }));

@@ -1,8 +1,9 @@
 // Stand-in for SharePoint Server 2013's web layer (not SharePoint): the request module that gives
 // each request its SPContext (site, web, and the list a List or ListId query value names) and the
 // web's language as the thread's culture and UI culture. It also answers ASP.NET AJAX page method
-// calls (POST Page.aspx/method, a JSON object of the arguments, answer {"d": result}), choosing
-// among overloads by the argument names, which Mono's ScriptModule can't.
+// calls (POST Page.aspx/method, a JSON object of the arguments, answer {"d": result}), which Mono's
+// ScriptModule can't, with ASP.NET's rules: a method is named by its MessageName, else its name,
+// and a page whose names repeat answers none.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,11 +30,15 @@ namespace Microsoft.SharePoint.ApplicationRuntime
                 SetContext(http.Request);
                 var json = new JavaScriptSerializer();
                 var arguments = json.Deserialize<Dictionary<string, object>>(new StreamReader(http.Request.InputStream).ReadToEnd()) ?? new Dictionary<string, object>();
-                MethodInfo method = BuildManager.GetCompiledType(http.Request.FilePath).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
-                    .FirstOrDefault(m => m.Name == http.Request.PathInfo.Substring(1) && m.IsDefined(typeof(WebMethodAttribute), false)
-                        && m.GetParameters().Select(p => p.Name).OrderBy(n => n).SequenceEqual(arguments.Keys.OrderBy(n => n)));
+                var methods = BuildManager.GetCompiledType(http.Request.FilePath).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)
+                    .Select(m => (method: m, attribute: (WebMethodAttribute)Attribute.GetCustomAttribute(m, typeof(WebMethodAttribute)))).Where(m => m.attribute != null)
+                    .ToLookup(m => string.IsNullOrEmpty(m.attribute.MessageName) ? m.method.Name : m.attribute.MessageName, m => m.method);
+                var repeated = methods.FirstOrDefault(m => m.Count() > 1);
+                if (repeated != null)
+                    throw new InvalidOperationException("The page method name " + repeated.Key + " is used more than once; overloading is not supported.");
+                MethodInfo method = methods[http.Request.PathInfo.Substring(1)].SingleOrDefault();
                 if (method == null)
-                    throw new HttpException(404, "No page method " + http.Request.PathInfo + " takes these arguments.");
+                    throw new HttpException(404, "No page method " + http.Request.PathInfo + ".");
                 object result = method.Invoke(null, method.GetParameters()
                     .Select(p => Convert.ChangeType(arguments[p.Name], p.ParameterType, CultureInfo.InvariantCulture)).ToArray());
                 http.Response.ContentType = "application/json";

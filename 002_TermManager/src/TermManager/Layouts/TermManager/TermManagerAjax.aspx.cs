@@ -248,7 +248,7 @@ namespace TermManager.Layouts.TermManager
                 }
                 else if (termSetId != guid.ToString())
                 {
-                    var child = (TermSetTreeNode)termstore.getFirstChild().getFirstChild();
+                    var child = (TermSetTreeNode)termstore.children.First(x => x.children.Length > 0).getFirstChild();
 
                     var set = termStore.GetTermSet(new Guid(termSetId));
                     TermCollection terms = set.Terms;
@@ -606,7 +606,7 @@ namespace TermManager.Layouts.TermManager
             }
         }
 
-        [WebMethod]
+        [WebMethod(MessageName = "expandTermByPathWithoutGroup")]
         public static string expandTermByPath(string termStoreId, string termSetId, string termId, string expandRootTerms)
         {
             try
