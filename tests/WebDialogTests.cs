@@ -188,5 +188,22 @@ public class WebDialogTests
         Assert.Contains("text=\"Upload into term store\"]\r\n{\r\ndisplay: none", web.Get(Pages + "UploadOntologyErrorHandler.aspx?List=" + plain));
         Assert.DoesNotContain("display: none", web.Get(Pages + "UploadOntologyErrorHandler.aspx?List=" + WebData.Library.ID));
         Assert.Contains("ms-status-red\" style=\"background-color:#f2dede\"><b>Grasp:</b> Error: Term store 'Nowhere' does not exist.", Import("Nowhere"));
+
+        // a user who may only read the item may not start the import, which runs elevated
+        string file = Environment.GetEnvironmentVariable("SP_FARM_FILE");
+        JObject farm = JObject.Parse(File.ReadAllText(file));
+        farm["Sites"][0]["rootWeb"]["userPermissions"] = new JObject { ["reader"] = "ViewListItems" };
+        File.WriteAllText(file, farm.ToString());
+        int groups = WebData.Store.Groups.Count();
+        web.Client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("reader:")));
+        try
+        {
+            Assert.Contains("Error: You need the right to edit this item to import it into the term store.", Import());
+        }
+        finally
+        {
+            web.Client.DefaultRequestHeaders.Authorization = null;
+        }
+        Assert.Equal(groups, WebData.Store.Groups.Count());
     }
 }

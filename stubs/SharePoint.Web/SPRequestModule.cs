@@ -1,9 +1,9 @@
 // Stand-in for SharePoint Server 2013's web layer (not SharePoint): the request module that gives
-// each request its SPContext (site, web, and the list a List or ListId query value names) and the
-// web's language as the thread's culture and UI culture. It also answers ASP.NET AJAX page method
-// calls (POST Page.aspx/method, a JSON object of the arguments, answer {"d": result}), which Mono's
-// ScriptModule can't, with ASP.NET's rules: a method is named by its MessageName, else its name,
-// and a page whose names repeat answers none.
+// each request its SPContext (site, web, the list a List or ListId query value names, and the user
+// named by Basic credentials, unchecked) and the web's language as the thread's culture and UI
+// culture. It also answers ASP.NET AJAX page method calls (POST Page.aspx/method, a JSON object of
+// the arguments, answer {"d": result}), which Mono's ScriptModule can't, with ASP.NET's rules: a
+// method is named by its MessageName, else its name, and a page whose names repeat answers none.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -52,6 +52,9 @@ namespace Microsoft.SharePoint.ApplicationRuntime
         {
             SPWeb web = new SPSite(request.Url.AbsoluteUri).OpenWeb();
             SPContext context = SPContext.GetContext(web);
+            string credentials = request.Headers["Authorization"];
+            if (credentials != null && credentials.StartsWith("Basic "))
+                context.UserName = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(credentials.Substring(6))).Split(':')[0];
             string list = request.QueryString["ListId"] ?? request.QueryString["List"];
             if (Guid.TryParse(list, out Guid listId))
                 foreach (SPList candidate in web.Lists)

@@ -144,6 +144,13 @@ namespace Microsoft.SharePoint
             set { values[Fields.GetField(fieldName).InternalName] = value; }
         }
 
+        /// <summary>Whether the request's user holds these rights (see SPWeb's userPermissions).</summary>
+        public bool DoesUserHavePermissions(SPBasePermissions permissionMask)
+        {
+            string user = SPContext.Current?.UserName;
+            return user == null || ParentList.ParentWeb.userPermissions.TryGetValue(user, out SPBasePermissions rights) && (rights & permissionMask) == permissionMask;
+        }
+
         public void Update() => ParentList.Save(this, false, null);
         public void SystemUpdate() => ParentList.Save(this, false, null);
         public void SystemUpdate(bool incrementListItemVersion) => ParentList.Save(this, false, null);

@@ -12,6 +12,10 @@ namespace Microsoft.SharePoint
 {
     public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
 
+    /// <summary>The rights a user holds (SharePoint's values, only those the project checks).</summary>
+    [Flags]
+    public enum SPBasePermissions : ulong { ViewListItems = 0x1, EditListItems = 0x4 }
+
     public sealed class SPUserToken
     {
         public static SPUserToken SystemAccount { get; } = new SPUserToken();
@@ -99,6 +103,12 @@ namespace Microsoft.SharePoint
         [JsonProperty] internal List<SPFeature> features = new List<SPFeature>();
         /// <summary>Stand-in only: the shared properties of the web parts on this web's pages, by page path and web part ID.</summary>
         [JsonProperty] internal Dictionary<string, Dictionary<string, string>> webPartProperties = new Dictionary<string, Dictionary<string, string>>();
+        /// <summary>
+        /// Stand-in only: the rights that named users hold on the web, its lists and items (sign-in is not
+        /// rebuilt: the web host takes the name from a request's Basic credentials, unchecked). No user named
+        /// is the site's owner, who holds every right.
+        /// </summary>
+        [JsonProperty] internal Dictionary<string, SPBasePermissions> userPermissions = new Dictionary<string, SPBasePermissions>();
 
         SPWeb() { }
 
@@ -174,13 +184,15 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; private set; }
         public SPWeb Web { get; private set; }
         public SPList List { get; set; }
+        /// <summary>Stand-in only: the user the request names, null for the site's owner.</summary>
+        internal string UserName { get; set; }
     }
 
     public static class SPSecurity
     {
         public delegate void CodeToRunElevated();
 
-        /// <summary>The stand-in has one account: the code just runs.</summary>
+        /// <summary>The stand-in runs the code as it is.</summary>
         public static void RunWithElevatedPrivileges(CodeToRunElevated secureCode) => secureCode();
     }
 

@@ -35,6 +35,15 @@ namespace TermManager.ControlTemplates.TermManager
             String fileURL = (String)item["Title"];
             String termStoreGroupName = "__createnew__".Equals(param[9]) ? "" : param[9];
 
+            // the import runs elevated, so only a user who may edit the item may start it
+            if (!item.DoesUserHavePermissions(SPBasePermissions.EditListItems))
+            {
+                SPPageStatusSetter denied = new SPPageStatusSetter();
+                denied.AddStatus("Grasp", "Error: You need the right to edit this item to import it into the term store.", SPPageStatusColor.Red);
+                this.Controls.Add(denied);
+                return;
+            }
+
             if (method.Equals("load"))
             {
                 SPSecurity.CodeToRunElevated cr = delegate()
