@@ -22,6 +22,9 @@ public class WebDialogTests
     static (string value, bool selected)[] Options(string html, string id) =>
         Regex.Matches(Select(html, id), "<option( selected=\"selected\")? value=\"([^\"]*)\"").Select(m => (m.Groups[2].Value, m.Groups[1].Success)).ToArray();
     static string Selected(string html, string id) => Options(html, id).FirstOrDefault(x => x.selected).value;
+    /// <summary>Posts the store drop-down back to "- please select -" with a group still chosen: only the placeholder group is left.</summary>
+    void StoreBackToNoneLeavesNoGroup(string page, string html) => Assert.Single(Options(web.PostBack(page, html, (P + "ts_dialog_termstore_name", "- please select -"),
+        (P + "ts_dialog_group_name", WebData.GroupName), ("__EVENTTARGET", P + "ts_dialog_termstore_name")), "ts_dialog_group_name"));
     static string Value(string html, string id, string text) => Regex.Match(Select(html, id), "value=\"([^\"]*)\">" + text + "<").Groups[1].Value;
 
     static string imported;
@@ -138,6 +141,7 @@ public class WebDialogTests
         html = web.PostBack(page, html, scope.Concat(Options(html, "tss_basket").Select(x => (P + "tss_basket", x.value))).Append((P + "tss_removetermset", "Remove")).ToArray());
         Assert.Empty(Options(html, "tss_basket"));
         Assert.False(WebData.Group.TermSets.First(x => x.Name == "Animals").CustomProperties.ContainsKey("ssa_" + proxy.Id));
+        StoreBackToNoneLeavesNoGroup(page, html);
     }
 
     [Fact]
@@ -177,6 +181,7 @@ public class WebDialogTests
         Assert.Contains("Hund\r\nDog,Hund\r\n", download.Content.ReadAsStringAsync().Result);
         html = web.PostBack(page, html, scope.Append(type(word1)).Append((P + "tss_basket", Options(html, "tss_basket")[0].value)).Append((P + "tss_removetermset", "Remove")).ToArray());
         Assert.Empty(Options(html, "tss_basket"));
+        StoreBackToNoneLeavesNoGroup(page, html);
     }
 
     [Fact]

@@ -231,11 +231,10 @@ namespace TermManager.Layouts.TermManager
                         }
 
                         ts_dialog_termsets_name.Items.Clear();
-                        if (localized_please_select != group_name)
+                        // Term sets are listed only for a group of the store now chosen: right
+                        // after the store changes, the old group name is still posted.
+                        if (ts_dialog_group_name.Items.IndexOf(new ListItem(group_name)) > 0)
                         {
-                            // First throws if the group is not in this store. That can happen
-                            // right after the store changes while the old group name is still
-                            // posted.
                             ts = session.TermStores.FirstOrDefault(x => x.Name.Equals(termstore_name));
                             Group group = ts.Groups.First(x => x.Name.Equals(group_name));
 

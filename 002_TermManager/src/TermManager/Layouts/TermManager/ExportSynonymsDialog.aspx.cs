@@ -179,9 +179,10 @@ namespace TermManager.Layouts.TermManager
                             ts_dialog_group_name.SelectedIndex = ts_dialog_group_name.Items.IndexOf(new ListItem(group_name));
                         }
                         ts_dialog_termsets_name.Items.Clear();
-                        // Term sets are listed only once a real group is chosen; otherwise the
-                        // list stays empty.
-                        if (pleaseSelect != group_name)
+                        // Term sets are listed only once a real group of the store now chosen is
+                        // selected (the old group is still posted right after the store changes);
+                        // otherwise the list stays empty.
+                        if (ts_dialog_group_name.Items.IndexOf(new ListItem(group_name)) > 0)
                         {
                             var termstore = elevatedTaxonomySession.TermStores.FirstOrDefault(x => x.Name.Equals(termstore_name));
                             var group = termstore.Groups.First(x => x.Name.Equals(group_name));
