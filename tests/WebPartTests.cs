@@ -63,6 +63,9 @@ public class WebPartTests
             ("ctl00$PlaceHolderMain$TermDetailsView$ctl00$tdv_language_selector", "1031"), (Tree, Id("Dog")));
         Assert.Equal("Hund Mammal,Pet Cat", $"{Value(html, "tdv_term__prefered_content")} {Options(html, "parents_content")} {Options(html, "related_content")}");
         Assert.Contains("<td>taggingrule</td><td>dog OR hound</td>", html);
+        // a term without a German label
+        html = web.PostBack(path, html, ("ctl00$PlaceHolderMain$TermDetailsView$ctl00$tdv_language_selector", "1031"), (Tree, Id("Cat")));
+        Assert.Equal("(none) Mammal", $"{Value(html, "tdv_term__prefered_content")} {Options(html, "parents_content")}");
     }
 
     [Fact]
@@ -103,6 +106,9 @@ public class WebPartTests
         Assert.Equal(500, Status("TermStoreSelectDialog.aspx?field=Animal%20tags&terms=Dog").Item1);
         string html = web.PostBack(Browser, web.Get(Browser), (Tree, "bad"));
         Assert.StartsWith("Guid should contain 32 digits", Text(html, "grasp_term_tree_error_label"));
+        Assert.Equal("", Value(html, "tdv_term__prefered_content"));
+        html = web.Get(Browser + "?term=bad");
+        Assert.DoesNotContain("Web Part Error", html);
         Assert.Equal("", Value(html, "tdv_term__prefered_content"));
     }
 }

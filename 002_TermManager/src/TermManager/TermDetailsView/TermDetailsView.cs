@@ -101,14 +101,14 @@ namespace TermManager.TermDetailsView
                 }
 
                 // schema to get data for details display from consumer
-                PropertyDescriptorCollection col = TypeDescriptor.GetProperties(this);
+                PropertyDescriptorCollection col = provider.Schema;
 
-                // The schema names are fixed to "TermNode" and do not follow TreeViewVariable;
-                // Find returns null for names that are not properties of this web part.
-                PropertyDescriptor propNodeURI = col.Find("TermNode.URI", false);
-                PropertyDescriptor propNodeLabel = col.Find("TermNode.Label", false);
-                PropertyDescriptor propNodeGuid = col.Find("TermNode.GUID", false);
-                PropertyDescriptor propNodeTermstore = col.Find("TermNode.Termstore", false);
+                // The schema names are the provider's property names, which do not follow
+                // TreeViewVariable.
+                PropertyDescriptor propNodeURI = col.Find("TermNodeURI", false);
+                PropertyDescriptor propNodeLabel = col.Find("TermNodeLabel", false);
+                PropertyDescriptor propNodeGuid = col.Find("TermNodeGUID", false);
+                PropertyDescriptor propNodeTermstore = col.Find("TermNodeTermStore", false);
                 // column array used to provide schema values
                 PropertyDescriptorCollection cols = new PropertyDescriptorCollection(new PropertyDescriptor[] { propNodeURI, propNodeLabel, propNodeGuid, propNodeTermstore });
 

@@ -159,7 +159,7 @@ namespace TermManager.TermDetailsView
 
             // ---------------------------------------------------------------------
             // only consider default label - for the selected language - in first box
-            tdv_term__prefered_content.Text = term.Labels.Where(x => x.IsDefaultForLanguage && x.Language == selectedLanguage).First().Value;
+            tdv_term__prefered_content.Text = term.Labels.Where(x => x.IsDefaultForLanguage && x.Language == selectedLanguage).Select(x => x.Value).FirstOrDefault() ?? tdv_noneLabel;
 
             // consider all other labels for this language
             var labels = term.Labels.Where(x => !x.IsDefaultForLanguage && x.Language == selectedLanguage);
@@ -276,9 +276,9 @@ namespace TermManager.TermDetailsView
         /// <returns>term reference, null if the term is not found in the termstore</returns>
         private Term getTerm(TermStore termStore, string guid)
         {
-            // Throws FormatException when the string is not a GUID, such as a malformed "term"
-            // query value.
-            Guid termId = new Guid(guid);
+            // A string that is not a GUID, such as a malformed "term" query value, finds no term.
+            Guid termId;
+            if (!Guid.TryParse(guid, out termId)) return null;
             Term term = termStore.GetTerm(termId);
             return term;            
         }

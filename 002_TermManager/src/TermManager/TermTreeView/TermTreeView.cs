@@ -103,10 +103,10 @@ namespace TermManager.TermTreeView
 			set { _doPostbackOnSelect = value; }
 		}
 
-        private const string TERM_NODE_URI = "TermNode.URI";
-        private const string TERM_NODE_LABEL = "TermNode.Label";
-        private const string TERM_NODE_GUID = "TermNode.GUID";
-        private const string TERM_NODE_TERMSTORE = "TermNode.Termstore";
+        private const string TERM_NODE_URI = "TermNodeURI";
+        private const string TERM_NODE_LABEL = "TermNodeLabel";
+        private const string TERM_NODE_GUID = "TermNodeGUID";
+        private const string TERM_NODE_TERMSTORE = "TermNodeTermStore";
 	    private const string _ascxPath = @"~/_CONTROLTEMPLATES/15/TermManager/TermTreeView/TermTreeViewUserControl.ascx";
 
 	    public string SelectedNode
@@ -178,7 +178,7 @@ namespace TermManager.TermTreeView
 			System.Collections.IDictionary parameters = new System.Collections.Generic.Dictionary<string, string>();
 
 			// With the default prefix the keys come out as "TermNode.URI", "TermNode.Label",
-			// "TermNode.GUID" and "TermNode.Termstore", the same names as the TERM_NODE constants.
+			// "TermNode.GUID" and "TermNode.Termstore", the schema's property names with a dot.
 			// The suffixes differ, so Dictionary.Add never meets a duplicate key. Any value may be
 			// null.
 			parameters.Add(FilterVariable + ".URI", TermNodeURI);
