@@ -157,9 +157,9 @@ namespace Microsoft.SharePoint.WebPartPages
 
     /// <summary>
     /// The web part manager. Before the Load phase it sets each web part's stored shared properties
-    /// (saved by the tool pane's Apply, per page and web part ID) and connects the parts the page's
-    /// SPWebPartConnections name; it opens the tool pane for ToolPaneView=2, on the web part named
-    /// by MSOTlPn_SelectedWpId (else the first).
+    /// (saved by the tool pane's Apply, per page and web part ID, but for values equal to their
+    /// default) and connects the parts the page's SPWebPartConnections name; it opens the tool pane
+    /// for ToolPaneView=2, on the web part named by MSOTlPn_SelectedWpId (else the first).
     /// </summary>
     [ParseChildren(true)]
     public class SPWebPartManager : WebPartManager
@@ -172,8 +172,9 @@ namespace Microsoft.SharePoint.WebPartPages
 
         string Key(WebPart part) => Page.Request.Path + "#" + part.ID;
 
+        /// <summary>As SharePoint's serializer, it leaves out a value equal to the property's [DefaultValue].</summary>
         internal void SaveProperties(WebPart part) => SPContext.Current.Web.SaveWebPartProperties(Key(part),
-            Stored(part).ToDictionary(p => p.Name, p => p.Converter.ConvertToInvariantString(p.GetValue(part))));
+            Stored(part).Where(p => p.ShouldSerializeValue(part)).ToDictionary(p => p.Name, p => p.Converter.ConvertToInvariantString(p.GetValue(part))));
 
         public SPWebPartConnection SPConnectWebParts(WebPart provider, ProviderConnectionPoint providerConnectionPoint,
             WebPart consumer, ConsumerConnectionPoint consumerConnectionPoint)

@@ -232,6 +232,7 @@ namespace TermManager.TermTreeView
 	        _group = Guid.Empty.ToString();
 	        _termset = Guid.Empty.ToString();
 	        _searchMode = false;
+	        _doPostbackOnSelect = true;
 	        _dialogCSS = "";
 
 	    }
