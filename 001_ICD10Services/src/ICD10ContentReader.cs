@@ -16,7 +16,7 @@ namespace ICD10_Services
                 // Entry names are matched as stored in the archive, with forward slashes.
                 ZipEntry zipEntry = zipfile.GetEntry(relativeFilePath);
                 if (zipEntry == null)
-                    throw new ArgumentException(relativeFilePath, "not found in Zip");
+                    throw new ArgumentException(relativeFilePath + " not found in Zip", nameof(relativeFilePath));
                 using (Stream inputstream = zipfile.GetInputStream(zipEntry))
                 {
                     // Reads the whole entry as UTF-8; the streams close when the method returns.

@@ -48,7 +48,7 @@ namespace GraspServiceApplication.cmdlet
             // rights are.
             using (SPSite site = new SPSite(this.Url, SPUserToken.SystemAccount))
             {
-                SPWeb web = site.OpenWeb();
+                using SPWeb web = site.OpenWeb();
                 // The full Url is used both to open the site and, through its absolute path, to
                 // look up the item, so it must point at the library item itself.
                 item = web.GetListItem(new Uri(this.Url).AbsolutePath);
@@ -58,9 +58,6 @@ namespace GraspServiceApplication.cmdlet
 
                 SkosImporter converter = new SkosImporter(this.TermStore, this.Group);
                 converter.importTaxonomy(site, item, mandatory);
-                // The web from OpenWeb is disposed here, and the site by the using block; if the
-                // import throws, the web is left undisposed.
-                web.Dispose();
             }
             Console.WriteLine("done.");
         }

@@ -28,7 +28,7 @@ namespace GraspServiceApplication.cmdlet
             // with system rights rather than the caller's.
             using (SPSite site = new SPSite(Url, SPUserToken.SystemAccount))
             {
-                SPWeb web = site.OpenWeb();
+                using SPWeb web = site.OpenWeb();
                 // The item is found by the path part of Url, e.g. "/sites/a/Docs/onto.rdf",
                 // relative to the web that contains it.
                 item = web.GetListItem(new Uri(Url).AbsolutePath);
@@ -63,10 +63,6 @@ namespace GraspServiceApplication.cmdlet
                 {
                     Console.WriteLine("Error: ontology-item does not have an associated Termstore.");
                 }
-
-                // The web is disposed here, before the using block disposes the site it was opened
-                // from.
-                web.Dispose();
             }
             Console.WriteLine("done.");
         }

@@ -133,7 +133,7 @@ namespace TermManager.TermTreeView
             output.Write(termstoreText + "<br /><select name=\"" + termstore + "\" id='grasp_treeview_webpart_termstore' onchange='javascript: __doPostBack();' style=\"width: 100%\">");
             if (txSession.TermStores.Count == 0)
             {
-                output.Write("No termstore available!");
+                output.Write("</select>No termstore available!</div>");
             }
             else
             {

@@ -56,13 +56,13 @@ namespace TermManager.cmdlet
             {
                 if(Termset == null || "".Equals(Termset))
                 {
-                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.ToString().Equals(Group));
+                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.ToString().Equals(Group)) ?? throw new ArgumentException("The group '" + Group + "' does not exist in the term store '" + TermStore + "'.");
                     skosembedder = new SkosExporter(group);
                 }
                 else
                 {
-                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.ToString().Equals(Group));
-                    TermSet ts = group.TermSets.FirstOrDefault(x => x.Name.ToString().Equals(Termset));
+                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.ToString().Equals(Group)) ?? throw new ArgumentException("The group '" + Group + "' does not exist in the term store '" + TermStore + "'.");
+                    TermSet ts = group.TermSets.FirstOrDefault(x => x.Name.ToString().Equals(Termset)) ?? throw new ArgumentException("The term set '" + Termset + "' does not exist in the group '" + Group + "'.");
                     skosembedder = new SkosExporter(ts);
                 }
             }

@@ -1027,13 +1027,6 @@ namespace TermManager.Layouts.TermManager
                 string[] newRelated = relatedGuidAsList == "" ? new string[] { } : relatedGuidAsList.Split(';');
 
                 var oldRelated = TermTools.getRelatedGUIDs(terms).ToList<string>();
-                foreach (Term term in terms.Terms)
-                {
-                    if (!oldRelated.Contains(term.Id.ToString()))
-                    {
-                        oldRelated.Add(term.Id.ToString());
-                    }
-                }
 
                 var intersection = newRelated.Intersect(oldRelated);
                 var removed = oldRelated.Except(intersection);

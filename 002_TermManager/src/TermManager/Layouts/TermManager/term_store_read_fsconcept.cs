@@ -54,8 +54,9 @@ namespace TermManager.Layouts.TermManager {
       if(termStoreGuid.ToString() == Guid.Empty.ToString()) {
         SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone);
         var session = new TaxonomySession(site);
-        termStoreGuid = session.TermStores[0].Id;
+        termStoreGuid = session.TermStores.Select(x => x.Id).FirstOrDefault();
         TermstoreId.Value = termStoreGuid.ToString();
+        site.Dispose();
       }
       
       if (!IsPostBack) {
@@ -84,12 +85,11 @@ namespace TermManager.Layouts.TermManager {
             
             foreach (TermStore termstore in session.TermStores) {
               ts_dialog_termstore_name.Items.Add(new ListItem(termstore.Name, termstore.Id.ToString()));
-
-              foreach (Group group in termstore.Groups) {
-                ts_dialog_termstore_group.Items.Add(new ListItem(group.Name, group.Id.ToString()));
-              }
     
               if (termstore.Id.ToString() == termStoreGuid.ToString()) {
+                foreach (Group group in termstore.Groups) {
+                  ts_dialog_termstore_group.Items.Add(new ListItem(group.Name, group.Id.ToString()));
+                }
                 ts_dialog_termstore_group.SelectedValue = GroupId.Value;
               }
             }
@@ -113,9 +113,10 @@ namespace TermManager.Layouts.TermManager {
         }
 
     private void UploadButton_Click(object sender, EventArgs e) {
+      string fileName = null;
       try {
         string tempDir = Path.GetTempPath();
-        string fileName = Path.GetTempFileName();
+        fileName = Path.GetTempFileName();
 
         FileUpload.SaveAs(fileName);
         string filename = FileUpload.FileName;
@@ -180,6 +181,9 @@ namespace TermManager.Layouts.TermManager {
         Message.Text = "Import failed: " + msg;
         Logger.error("Failed, importing terminology/taxonomy.", err);
         return;
+      }
+      finally {
+        if (fileName != null) File.Delete(fileName);
       }
 
       Logger.log("Done, importing terminology/taxonomy.");
