@@ -129,10 +129,7 @@ namespace Microsoft.SharePoint
             {
                 var site = new SPSite(stored.ID, SPUrlZone.Default);
                 foreach (SPFeatureCollection features in new[] { site.Features, site.RootWeb.Features })
-                {
-                    SPFeature feature = features[featureId];
-                    if (feature != null) features.Remove(featureId, true);
-                }
+                    if (features[featureId] != null) features.Remove(featureId, true);
             }
         }
 
