@@ -21,7 +21,7 @@ static class TestFarm
         Environment.SetEnvironmentVariable("SP_SITE_URL", Url);
         // the project's feature definitions, as the build lays them into the hive
         string repository = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-        foreach (string file in Directory.GetFiles(Path.Combine(repository, "002_TermManager/src/TermManager/Features"), "*.xml", SearchOption.AllDirectories))
+        foreach (string file in Directory.GetFiles(Path.Combine(repository, "TermManager/src/TermManager/Features"), "*.xml", SearchOption.AllDirectories))
         {
             string target = Path.Combine(Root, "hive/TEMPLATE/FEATURES", Path.GetFileName(Path.GetDirectoryName(file)), Path.GetFileName(file));
             Directory.CreateDirectory(Path.GetDirectoryName(target));
