@@ -29,8 +29,8 @@ namespace ICD10_Services
             // parent.
             if (terms[0].Parent == null)
                 return null;
-            if (((TermSetItem)terms[0].Parent).CustomProperties.ContainsKey(TermTools.CUSTOM_PROPERTY_URI))
-                return ((TermSetItem)terms[0].Parent).CustomProperties[TermTools.CUSTOM_PROPERTY_URI];
+            if (terms[0].Parent.CustomProperties.ContainsKey(TermTools.CUSTOM_PROPERTY_URI))
+                return terms[0].Parent.CustomProperties[TermTools.CUSTOM_PROPERTY_URI];
             else
                 return null;
         }

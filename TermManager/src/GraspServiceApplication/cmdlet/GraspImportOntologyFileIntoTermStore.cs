@@ -49,7 +49,7 @@ namespace GraspServiceApplication.cmdlet
         SwitchParameter feature;
         protected override void UpdateDataObject()
         {
-            if ((Boolean)this.Feature)
+            if (this.Feature)
             {
                 // With -Feature, File is taken as a path relative to the FEATURES folder of the
                 // version 15 setup tree, so "MyFeature\thesaurus.rdf" ends up under that folder's

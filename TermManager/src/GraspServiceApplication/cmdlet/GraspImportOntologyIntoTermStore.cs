@@ -43,7 +43,6 @@ namespace GraspServiceApplication.cmdlet
             Console.WriteLine("\tGroup=" + this.Group);
             Console.WriteLine("\tUrl=" + this.Url);
 
-            SPListItem item = null;
             // The system account token opens the site with full rights whatever the caller's
             // rights are.
             using (SPSite site = new SPSite(this.Url, SPUserToken.SystemAccount))
@@ -51,7 +50,7 @@ namespace GraspServiceApplication.cmdlet
                 using SPWeb web = site.OpenWeb();
                 // The full Url is used both to open the site and, through its absolute path, to
                 // look up the item, so it must point at the library item itself.
-                item = web.GetListItem(new Uri(this.Url).AbsolutePath);
+                SPListItem item = web.GetListItem(new Uri(this.Url).AbsolutePath);
                 // Unlike the file command, this one keeps an empty Group as it is and does not
                 // load the supported languages before importing.
                 Boolean mandatory = true;

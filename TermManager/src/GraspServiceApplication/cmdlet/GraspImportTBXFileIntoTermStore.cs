@@ -48,8 +48,8 @@ namespace GraspServiceApplication.cmdlet
 
 
 
-            TBXImporter skosImporter = new TBXImporter(TermStore, Group);
-            skosImporter.importTaxonomy(site, File, createTerms);
+            TBXImporter tbxImporter = new TBXImporter(TermStore, Group);
+            tbxImporter.importTaxonomy(site, File, createTerms);
 
             Console.WriteLine("done.");
         }

@@ -23,7 +23,6 @@ namespace GraspServiceApplication.cmdlet
         protected override void UpdateDataObject()
         {
             Console.WriteLine("Updating ontology in termstore...");
-            SPListItem item = null;
             // Opened with the system account token, so the item and the term store are reached
             // with system rights rather than the caller's.
             using (SPSite site = new SPSite(Url, SPUserToken.SystemAccount))
@@ -31,7 +30,7 @@ namespace GraspServiceApplication.cmdlet
                 using SPWeb web = site.OpenWeb();
                 // The item is found by the path part of Url, e.g. "/sites/a/Docs/onto.rdf",
                 // relative to the web that contains it.
-                item = web.GetListItem(new Uri(Url).AbsolutePath);
+                SPListItem item = web.GetListItem(new Uri(Url).AbsolutePath);
 
 
                 if (TermStore != null || !"".Equals(TermStore))

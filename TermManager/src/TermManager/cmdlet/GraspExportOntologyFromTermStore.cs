@@ -32,8 +32,8 @@ namespace TermManager.cmdlet
 
         protected override void UpdateDataObject()
         {
-            SPSite mSite = GraspTools.getAnySite(true);
-            TaxonomySession session = new TaxonomySession(mSite);
+            SPSite site = GraspTools.getAnySite(true);
+            TaxonomySession session = new TaxonomySession(site);
             Console.WriteLine("Exporting SKOS file from termstore...");
 
             // With no term store named, the first store in the session is used, so the export
@@ -45,36 +45,36 @@ namespace TermManager.cmdlet
 
             // Store, group and term set names are matched exactly, so case and spacing must agree
             // with the term store.
-            TermStore termstore = session.TermStores.FirstOrDefault(x => x.Name.ToString().Equals(TermStore));
-            SkosExporter skosembedder = null;
+            TermStore termstore = session.TermStores.FirstOrDefault(x => x.Name.Equals(TermStore));
+            SkosExporter exporter = null;
             // Termset is only read when Group is also given; without a group the whole store is
             // exported even if a term set is named.
             if(Group == null || "".Equals(Group))
             {
-                skosembedder = new SkosExporter(termstore);
+                exporter = new SkosExporter(termstore);
             }else
             {
                 if(Termset == null || "".Equals(Termset))
                 {
-                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.ToString().Equals(Group)) ?? throw new ArgumentException("The group '" + Group + "' does not exist in the term store '" + TermStore + "'.");
-                    skosembedder = new SkosExporter(group);
+                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.Equals(Group)) ?? throw new ArgumentException("The group '" + Group + "' does not exist in the term store '" + TermStore + "'.");
+                    exporter = new SkosExporter(group);
                 }
                 else
                 {
-                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.ToString().Equals(Group)) ?? throw new ArgumentException("The group '" + Group + "' does not exist in the term store '" + TermStore + "'.");
-                    TermSet ts = group.TermSets.FirstOrDefault(x => x.Name.ToString().Equals(Termset)) ?? throw new ArgumentException("The term set '" + Termset + "' does not exist in the group '" + Group + "'.");
-                    skosembedder = new SkosExporter(ts);
+                    Group group = termstore.Groups.FirstOrDefault(x => x.Name.Equals(Group)) ?? throw new ArgumentException("The group '" + Group + "' does not exist in the term store '" + TermStore + "'.");
+                    TermSet termSet = group.TermSets.FirstOrDefault(x => x.Name.Equals(Termset)) ?? throw new ArgumentException("The term set '" + Termset + "' does not exist in the group '" + Group + "'.");
+                    exporter = new SkosExporter(termSet);
                 }
             }
 
             Console.WriteLine("Exporing SKOS file from termstore...");
-            Console.WriteLine("\tSite     ="+mSite);
+            Console.WriteLine("\tSite     ="+site);
             Console.WriteLine("\tTermstore="+TermStore);
             Console.WriteLine("\tGroup    =" + Group);
             Console.WriteLine("\tTermset  =" + Termset);
             Console.WriteLine("\tFile     =" + File);
 
-            skosembedder.exportTaxonomyAsSKOS(File, SkosExporter.FORMAT.XML, true, true, true, true, true);
+            exporter.exportTaxonomyAsSKOS(File, SkosExporter.FORMAT.XML, true, true, true, true, true);
             Console.WriteLine("done.");
         }
     }
