@@ -18,7 +18,7 @@ namespace Grasp.ServiceLibrary.Maintenance
         };
 
         /// <summary>Creates the fields and the content type on the site's root web, where missing.</summary>
-        public static void initializeOntologyMetdataCT(SPSite site)
+        public static void initializeOntologyMetadataCT(SPSite site)
         {
             SPWeb web = site.RootWeb;
             foreach (string[] field in FIELDS)
@@ -40,7 +40,7 @@ namespace Grasp.ServiceLibrary.Maintenance
         }
 
         /// <summary>Removes the content type from the site's lists and root web, then its fields.</summary>
-        public static void deleteOntologyMetdataCT(SPSite site)
+        public static void deleteOntologyMetadataCT(SPSite site)
         {
             SPWeb web = site.RootWeb;
             foreach (SPList list in web.Lists.Where(x => x.ContentTypes[CONTENT_TYPE] != null))

@@ -32,7 +32,6 @@ namespace TermManager.ControlTemplates.TermManager
             SPWeb web = SPContext.Current.Web;
             SPList list = web.Lists.GetList(new Guid(listGuid), true);
             SPListItem item = list.GetItemById(itemId);
-            String fileURL = (String)item["Title"];
             String termStoreGroupName = "__createnew__".Equals(param[9]) ? "" : param[9];
 
             // the import runs elevated, so only a user who may edit the item may start it
@@ -46,7 +45,7 @@ namespace TermManager.ControlTemplates.TermManager
 
             if (method.Equals("load"))
             {
-                SPSecurity.CodeToRunElevated cr = delegate()
+                SPSecurity.CodeToRunElevated importTerms = delegate()
                 {
                     using (SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
                     {
@@ -72,71 +71,71 @@ namespace TermManager.ControlTemplates.TermManager
 
                             
 
-                            Grasp.ServiceLibrary.Data.TermImporter im = null;
+                            Grasp.ServiceLibrary.Data.TermImporter importer = null;
                             if (isTBX)
                             {
-                                im = new Grasp.ServiceLibrary.Data.TBXImporter(termStoreName, termStoreGroupName);
+                                importer = new Grasp.ServiceLibrary.Data.TBXImporter(termStoreName, termStoreGroupName);
                             }
                             else
                             {
-                                im = new Grasp.ServiceLibrary.Data.SkosImporter(termStoreName, termStoreGroupName);
+                                importer = new Grasp.ServiceLibrary.Data.SkosImporter(termStoreName, termStoreGroupName);
                             }
-                            im.updateTaxonomy(site, item, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+                            importer.updateTaxonomy(site, item, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
 
 
-                            SPPageStatusSetter stcn = new SPPageStatusSetter();
+                            SPPageStatusSetter status = new SPPageStatusSetter();
 
-                            if (im.ErrorMessages.Count == 0)
+                            if (importer.ErrorMessages.Count == 0)
                             {
                                 String msg = "Terms successfully imported!";
-                                stcn.AddStatus("Grasp", msg, SPPageStatusColor.Green);
+                                status.AddStatus("Grasp", msg, SPPageStatusColor.Green);
                             }
                             else
                             {
 
                                 string[] messages;
-                                if (im.ErrorMessages.Count > 5)
+                                if (importer.ErrorMessages.Count > 5)
                                 {
                                     messages = new string[5];
-                                    Array.Copy(im.ErrorMessages.ToArray(), messages, 5);
+                                    Array.Copy(importer.ErrorMessages.ToArray(), messages, 5);
                                 }
                                 else
                                 {
-                                    messages = im.ErrorMessages.ToArray();
+                                    messages = importer.ErrorMessages.ToArray();
                                 }
-                                String msg = "Error: " + String.Join("<br>\n", messages) + "<br>\n" + im.ErrorMessages.Count + " errors occured in total. Please take a look in the log for details.";
-                                stcn.AddStatus("Grasp", msg, SPPageStatusColor.Red);
+                                String msg = "Error: " + String.Join("<br>\n", messages) + "<br>\n" + importer.ErrorMessages.Count + " errors occured in total. Please take a look in the log for details.";
+                                status.AddStatus("Grasp", msg, SPPageStatusColor.Red);
                             }
 
-                            this.Controls.Add(stcn);
+                            this.Controls.Add(status);
                         }
-                        catch (Exception e1)
+                        catch (Exception e)
                         {
-                            SPPageStatusSetter stcn = new SPPageStatusSetter();
-                            String msg = "Error: " + e1.Message;
-                            stcn.AddStatus("Grasp", msg, SPPageStatusColor.Red);
-                            this.Controls.Add(stcn);
+                            SPPageStatusSetter status = new SPPageStatusSetter();
+                            String msg = "Error: " + e.Message;
+                            status.AddStatus("Grasp", msg, SPPageStatusColor.Red);
+                            this.Controls.Add(status);
                         }
 
                     }
                 };
                 try
                 {
-                    SPSecurity.RunWithElevatedPrivileges(cr);
+                    SPSecurity.RunWithElevatedPrivileges(importTerms);
                 }
                 catch (UnauthorizedAccessException e)
                 {
-                    SPPageStatusSetter stcn = new SPPageStatusSetter();
+                    SPPageStatusSetter status = new SPPageStatusSetter();
                     String msg = "Error: You don't have access to the global term store. Please configure accordingly in Central Administration. " + e.Message;
-                    stcn.AddStatus("Grasp", msg, SPPageStatusColor.Red);
-                    this.Controls.Add(stcn);
+                    status.AddStatus("Grasp", msg, SPPageStatusColor.Red);
+                    this.Controls.Add(status);
                 }
-                catch (ArgumentException e2)
+                catch (ArgumentException e)
                 {
-                    SPPageStatusSetter stcn = new SPPageStatusSetter();
-                    String msg = "Error: " + e2.Message;
-                    stcn.AddStatus("Grasp", msg, SPPageStatusColor.Red);
-                    this.Controls.Add(stcn);
+                    SPPageStatusSetter status = new SPPageStatusSetter();
+                    String msg = "Error: " + e.Message;
+                    status.AddStatus("Grasp", msg, SPPageStatusColor.Red);
+                    this.Controls.Add(status);
                 }
             }
 
@@ -282,11 +281,11 @@ namespace TermManager.ControlTemplates.TermManager
                 addLangConstant(langMap, "grasp_ee_import_not_supported");
 
 
-                List<string> temp = new List<string>();
+                List<string> entries = new List<string>();
 
                 foreach (string id in langMap.Keys)
                 {
-                    temp.Add(id + " : \"" + langMap[id].Replace("\"","\\\"").Replace("\n", " ").Replace("\r","") + "\"");
+                    entries.Add(id + " : \"" + langMap[id].Replace("\"","\\\"").Replace("\n", " ").Replace("\r","") + "\"");
                 }
 
                 //grasp_global_lang
@@ -295,7 +294,7 @@ namespace TermManager.ControlTemplates.TermManager
                     TERMMANAGER = TERMMANAGER || {};
                     TERMMANAGER.lang = TERMMANAGER.lang || {};
                     TERMMANAGER.lang_temp = {
-                        " + string.Join(",\n", temp.ToArray()) + @" };
+                        " + string.Join(",\n", entries.ToArray()) + @" };
                    for (var c in TERMMANAGER.lang_temp) { 
                         TERMMANAGER.lang[c] = TERMMANAGER.lang_temp[c];
                    }</script>";

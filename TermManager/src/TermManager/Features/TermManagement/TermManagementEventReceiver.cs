@@ -16,7 +16,7 @@ namespace TermManager.Features.TermManagement
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
             SPSite site = (SPSite)properties.Feature.Parent;
-            Grasp.ServiceLibrary.Maintenance.Initialize.initializeOntologyMetdataCT(site);
+            Grasp.ServiceLibrary.Maintenance.Initialize.initializeOntologyMetadataCT(site);
         }
 
 
@@ -26,7 +26,7 @@ namespace TermManager.Features.TermManagement
             {
                 // uninstalling hands no feature to the receiver: the sites where it is active are queried
                 foreach (SPFeature feature in SPWebService.ContentService.QueryFeatures(properties.Definition.Id))
-                    Grasp.ServiceLibrary.Maintenance.Initialize.deleteOntologyMetdataCT((SPSite)feature.Parent);
+                    Grasp.ServiceLibrary.Maintenance.Initialize.deleteOntologyMetadataCT((SPSite)feature.Parent);
             }
             catch (Exception e)
             {

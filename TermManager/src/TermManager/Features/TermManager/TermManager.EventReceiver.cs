@@ -26,7 +26,7 @@ namespace TermManager.Features.TermManager
             // The cast assumes the feature is site-collection scoped; under any other scope
             // Feature.Parent is not an SPSite and the cast throws.
             var currentSite = (SPSite)properties.Feature.Parent;
-            Initialize.initializeOntologyMetdataCT(currentSite);
+            Initialize.initializeOntologyMetadataCT(currentSite);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace TermManager.Features.TermManager
         {
             // uninstalling hands no feature to the receiver: the sites where it is active are queried
             foreach (SPFeature feature in SPWebService.ContentService.QueryFeatures(properties.Definition.Id))
-                Initialize.deleteOntologyMetdataCT((SPSite)feature.Parent);
+                Initialize.deleteOntologyMetadataCT((SPSite)feature.Parent);
         }
     }          
 }
