@@ -36,7 +36,7 @@ namespace TermManager.Layouts.TermManager
             {
                 // An empty-guid store id (all zeros in the request) matches the first store
                 // enumerated, so it acts like the fallback.
-                if (termStore.Id.ToString() == termStoreGuid.ToString() || termStoreGuid.ToString() == Guid.Empty.ToString())
+                if (termStore.Id == termStoreGuid || termStoreGuid == Guid.Empty)
                 {
                     // termId is not validated, so a missing or malformed id throws here and fails
                     // the page.

@@ -146,7 +146,7 @@ namespace TermManager.Layouts.TermManager
                     }
                 });
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
                 error_label.ForeColor = System.Drawing.Color.Red;
                 error_label.Text = "You don't have access to the termstore. Please authorize accordingly.";
@@ -210,8 +210,7 @@ namespace TermManager.Layouts.TermManager
 
         private MemoryStream getTermData(SPSite site, string termstore_name, string group_name, string termset_name, SkosExporter.FORMAT format, String uri_prefix, Boolean exportAvailableForTagging, Boolean exportGUID, Boolean exportCreationDate, Boolean exportCreator, Boolean exportModificationDate)
         {
-            string res = SPUtility.GetLocalizedString("$Resources:grasp_please_select", "TermManager", SPContext.Current.Web.Language);
-            string please_select = res;
+            string please_select = SPUtility.GetLocalizedString("$Resources:grasp_please_select", "TermManager", SPContext.Current.Web.Language);
             SkosExporter skos_exporter = new SkosExporter(site);
             if (please_select.Equals(termstore_name))
             {

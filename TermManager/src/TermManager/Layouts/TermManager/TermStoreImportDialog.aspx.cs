@@ -126,7 +126,7 @@ namespace TermManager.Layouts.TermManager
                         }
                     });
                 }
-                catch (UnauthorizedAccessException ex)
+                catch (UnauthorizedAccessException)
                 {
                     error_label.ForeColor = System.Drawing.Color.Red;
                     error_label.Text = "You don't have access to the termstore. Please authorize accordingly.";
@@ -140,7 +140,6 @@ namespace TermManager.Layouts.TermManager
             String group_name = ts_dialog_termstore_group.SelectedValue;
             try
             {
-                Boolean ts_group_selected = !(ts_dialog_termstore_group.SelectedValue == "__createnew__");
 
 
                 ts_dialog_deleteManuallyCreatedTerms.Enabled = true;
@@ -178,7 +177,7 @@ namespace TermManager.Layouts.TermManager
                     }
                 });
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
                 error_label.ForeColor = System.Drawing.Color.Red;
                 error_label.Text = "You don't have access to the termstore. Please authorize accordingly.";
@@ -193,10 +192,10 @@ namespace TermManager.Layouts.TermManager
             if (listIdStr == null || listIdStr.Equals(string.Empty))
                 return; // not called via list
 
-            int idx = Int32.Parse(Page.Request["ItemId"]);
+            int itemId = Int32.Parse(Page.Request["ItemId"]);
             SPWeb web = SPContext.Current.Web;
             SPList list = web.Lists.GetList(new Guid(listIdStr), true);
-            SPListItem item = list.GetItemById(idx);
+            SPListItem item = list.GetItemById(itemId);
             FileSize.Value = item.File.Length.ToString();
 
             if (item.Fields.ContainsField("DeployedToTermstore") && item["Deployed to termstore"] != null && item.Fields.ContainsField("DeployedToGroup") &&

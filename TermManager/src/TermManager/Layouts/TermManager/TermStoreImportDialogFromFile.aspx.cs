@@ -43,7 +43,7 @@ namespace TermManager.Layouts.TermManager {
 
       //wenn ts nich gibt, erste
       Guid termStoreGuid = new Guid(TermstoreId.Value);
-      if(termStoreGuid.ToString() == Guid.Empty.ToString()) {
+      if(termStoreGuid == Guid.Empty) {
         SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone);
         var session = new TaxonomySession(site);
         termStoreGuid = session.TermStores.Select(x => x.Id).FirstOrDefault();
@@ -78,7 +78,7 @@ namespace TermManager.Layouts.TermManager {
             foreach (TermStore termstore in session.TermStores) {
               ts_dialog_termstore_name.Items.Add(new ListItem(termstore.Name, termstore.Id.ToString()));
     
-              if (termstore.Id.ToString() == termStoreGuid.ToString()) {
+              if (termstore.Id == termStoreGuid) {
                 foreach (Group group in termstore.Groups) {
                   ts_dialog_termstore_group.Items.Add(new ListItem(group.Name, group.Id.ToString()));
                 }
@@ -89,7 +89,7 @@ namespace TermManager.Layouts.TermManager {
             ts_dialog_termstore_name.SelectedValue = TermstoreId.Value;
           }
         });
-        } catch (UnauthorizedAccessException e2) {
+        } catch (UnauthorizedAccessException) {
           Message.ForeColor = System.Drawing.Color.Red;
           Message.Text = "You don't have access to the termstore. Please authorize accordingly.";
           ts_dialog_termstore_name.Visible = false;
@@ -105,16 +105,15 @@ namespace TermManager.Layouts.TermManager {
         }
 
     private void UploadButton_Click(object sender, EventArgs e) {
-      string fileName = null;
+      string tempFile = null;
       try {
-        string tempDir = Path.GetTempPath();
-        fileName = Path.GetTempFileName();
+        tempFile = Path.GetTempFileName();
 
-        FileUpload.SaveAs(fileName);
-        string filename = FileUpload.FileName;
+        FileUpload.SaveAs(tempFile);
+        string uploadedName = FileUpload.FileName;
 
         bool isTbxFile = false;
-        string extension = rdf::VDS.RDF.MimeTypesHelper.GetTrueFileExtension(filename).ToLower();
+        string extension = rdf::VDS.RDF.MimeTypesHelper.GetTrueFileExtension(uploadedName).ToLower();
         if (extension.Equals(".tbx")) {
           isTbxFile = true;
         }
@@ -123,7 +122,7 @@ namespace TermManager.Layouts.TermManager {
         }
         else {
           //fallback, check for TBX in case extension is not a known mime-type or unsupported extension:
-          isTbxFile = TBXImporter.isTBXformat(fileName);
+          isTbxFile = TBXImporter.isTBXformat(tempFile);
         }
 
         bool ignoreConstraints = ts_dialog_ignoreconstraints.Checked;
@@ -137,7 +136,7 @@ namespace TermManager.Layouts.TermManager {
 
         if (isTbxFile) {
           TBXImporter importer = new TBXImporter(new Guid(TermstoreId.Value), new Guid(GroupId.Value));
-          importer.updateTaxonomy(SPContext.Current.Site, fileName, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+          importer.updateTaxonomy(SPContext.Current.Site, tempFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
           if (importer.ErrorMessages.Count > 0) {
             string errorTxt = (importer.ErrorMessages.Count + " errors occured in total.<br />Please take a look in the log for details.");
             Message.ForeColor = System.Drawing.Color.Red;
@@ -148,7 +147,7 @@ namespace TermManager.Layouts.TermManager {
         }
         else {
           SkosImporter importer = new SkosImporter(new Guid(TermstoreId.Value), new Guid(GroupId.Value));
-          importer.updateTaxonomy(SPContext.Current.Site, fileName, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
+          importer.updateTaxonomy(SPContext.Current.Site, tempFile, ignoreConstraints, moveTerms, deleteObsoleteTerms, deleteManuallyCreatedTerms, deleteObsoleteLabels);
           if (importer.ErrorMessages.Count > 0) {
             string errorTxt = (importer.ErrorMessages.Count + " errors occured in total.<br />Please take a look in the log for details.");
             Message.ForeColor = System.Drawing.Color.Red;
@@ -175,7 +174,7 @@ namespace TermManager.Layouts.TermManager {
         return;
       }
       finally {
-        if (fileName != null) File.Delete(fileName);
+        if (tempFile != null) File.Delete(tempFile);
       }
 
       Logger.log("Done, importing terminology/taxonomy.");

@@ -20,12 +20,11 @@ namespace TermManager.Layouts.TermManager {
         
         SPWebPartManager manager = (SPWebPartManager) System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(this.Page);
         TermTreeView ttv = (TermTreeView)manager.WebParts[0];
-        TermTreeView ttv2 = ttv;
-        ttv2.TermStore = (store == "" || store == null) ? Guid.Empty.ToString() : new Guid(store).ToString();
-        ttv2.Group = (group == "" || group == null) ? Guid.Empty.ToString() : new Guid(group).ToString();
-        ttv2.TermSet = (termset == "" || termset == null) ? Guid.Empty.ToString() : new Guid(termset).ToString();	
+        ttv.TermStore = (store == "" || store == null) ? Guid.Empty.ToString() : new Guid(store).ToString();
+        ttv.Group = (group == "" || group == null) ? Guid.Empty.ToString() : new Guid(group).ToString();
+        ttv.TermSet = (termset == "" || termset == null) ? Guid.Empty.ToString() : new Guid(termset).ToString();	
         
-        ttv.Term = (term == "" || term == null) ? "" : term;	
+        ttv.Term = term ?? "";	
         ttv.SearchMode = true;
         ttv.Title = " ";
         ttv.DialogCSS = " { \"overflow-y\": \"auto\" } ";
