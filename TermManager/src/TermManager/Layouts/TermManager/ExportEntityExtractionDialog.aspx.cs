@@ -121,7 +121,7 @@ namespace TermManager.Layouts.TermManager
                 {
                     ListItem item = new ListItem(language.LanguageTag, "" + language.LCID);
                     ts_dialog_language.Items.Add(item);
-                    if (language.LCID == (long)SPContext.Current.Web.Language)
+                    if (language.LCID == SPContext.Current.Web.Language)
                     {
                         selectedIndex = counter;
                     }
@@ -148,9 +148,9 @@ namespace TermManager.Layouts.TermManager
                 // so the session runs under the elevated identity rather than the user's context.
                 SPSecurity.CodeToRunElevated code = delegate()
                 {
-                    using (SPSite sites = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
+                    using (SPSite elevatedSite = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
                     {
-                        TaxonomySession session = new TaxonomySession(sites);
+                        TaxonomySession session = new TaxonomySession(elevatedSite);
                         foreach (TermStore ts in session.TermStores)
                         {
                             ts_dialog_termstore_name.Items.Add(new ListItem(ts.Name));
@@ -191,9 +191,9 @@ namespace TermManager.Layouts.TermManager
 
                 SPSecurity.CodeToRunElevated code = delegate()
                 {
-                    using (SPSite sites = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
+                    using (SPSite elevatedSite = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
                     {
-                        TaxonomySession session = new TaxonomySession(sites);
+                        TaxonomySession session = new TaxonomySession(elevatedSite);
                         TermStore ts;
 
                         String localized_please_select = SPUtility.GetLocalizedString("$Resources:grasp_please_select", "TermManager", SPContext.Current.Web.Language);
@@ -214,7 +214,7 @@ namespace TermManager.Layouts.TermManager
                             // Reselecting the store by its name keeps the dropdown on the chosen
                             // store. The posted value is used because the list may have changed
                             // since it was rendered.
-                            ts_dialog_termstore_name.SelectedIndex = ts_dialog_termstore_name.Items.IndexOf(new ListItem(termstore_name)); ;
+                            ts_dialog_termstore_name.SelectedIndex = ts_dialog_termstore_name.Items.IndexOf(new ListItem(termstore_name));
 
                             // A null result here, such as when a store was removed, throws
                             // NullReferenceException. That exception is not caught below.
@@ -320,8 +320,6 @@ namespace TermManager.Layouts.TermManager
 
             // The selected indices are taken before any removal. Removing items one by one would
             // otherwise shift the indices.
-            ListItem[] itemArray = new ListItem[tss_basket.Items.Count];
-            tss_basket.Items.CopyTo(itemArray, 0);
             int[] selIndices = tss_basket.GetSelectedIndices();
 
             foreach (ListItem item in tss_basket.Items)
@@ -430,7 +428,7 @@ namespace TermManager.Layouts.TermManager
 
             // Spaces and any character invalid in a file name become underscores. For example,
             // "Word 1" with proxy "Search SA" gives Word_1_Search_SA.csv.
-            string exportFileName = (selectedDictType + "_" + selectedProxy).Replace(' ', '_'); ;
+            string exportFileName = (selectedDictType + "_" + selectedProxy).Replace(' ', '_');
 
             char[] invalidPathChars = System.IO.Path.GetInvalidFileNameChars();
             foreach (char invalidChar in invalidPathChars)
@@ -479,7 +477,7 @@ namespace TermManager.Layouts.TermManager
         /// followed by "synonym,preferredName" lines. Commas inside labels become spaces so they
         /// cannot split a field.
         /// </summary>
-        private void exportDictionaryCSV(StreamWriter stream, TermSet tset)
+        private void exportDictionaryCSV(StreamWriter writer, TermSet tset)
         {
             int selectedLCID = int.Parse(ts_dialog_language.SelectedValue);
 
@@ -524,7 +522,7 @@ namespace TermManager.Layouts.TermManager
 
                 // When the term has no default label at all, preferredName stays null and an empty
                 // line is written.
-                stream.Write(preferredName + "\r\n");
+                writer.Write(preferredName + "\r\n");
                 foreach (string synonym in synonyms)
                 {
                     // A synonym identical to the preferred name is skipped so the dictionary has
@@ -532,7 +530,7 @@ namespace TermManager.Layouts.TermManager
                     if (!synonym.Equals(preferredName))
                     {
                         String line = String.Format("{0},{1}\r\n", synonym, preferredName);
-                        stream.Write(line);
+                        writer.Write(line);
                     }
                 }
             }

@@ -104,18 +104,16 @@ namespace TermManager.Layouts.TermManager
                 // they can be restored by value afterwards.
                 var selectedTermSets = new ListItem[ts_dialog_termsets_name.GetSelectedIndices().Count()];
                 int k = 0;
-                foreach (var ti in ts_dialog_termsets_name.GetSelectedIndices())
+                foreach (var selectedIndex in ts_dialog_termsets_name.GetSelectedIndices())
                 {
-                    var i = ti;
-                    selectedTermSets[k++] = ts_dialog_termsets_name.Items[i];
+                    selectedTermSets[k++] = ts_dialog_termsets_name.Items[selectedIndex];
                 }
 
-                var currentlySelectedBasketIndices = new ListItem[tss_basket.GetSelectedIndices().Count()];
+                var selectedBasket = new ListItem[tss_basket.GetSelectedIndices().Count()];
                 int j = 0;
-                foreach (var ti in tss_basket.GetSelectedIndices())
+                foreach (var selectedIndex in tss_basket.GetSelectedIndices())
                 {
-                    var i = ti;
-                    currentlySelectedBasketIndices[j++] = tss_basket.Items[i];
+                    selectedBasket[j++] = tss_basket.Items[selectedIndex];
                 }
                 
                 var site = SPContext.Current.Site;
@@ -137,7 +135,7 @@ namespace TermManager.Layouts.TermManager
                 }
 
                 // Items no longer linked to this proxy are not found and stay unselected.
-                foreach (ListItem currSelectedListItem in currentlySelectedBasketIndices)
+                foreach (ListItem currSelectedListItem in selectedBasket)
                 {
                     ListItem basketItem = tss_basket.Items.FindByValue(currSelectedListItem.Value);
                     if (basketItem != null)
@@ -234,15 +232,13 @@ namespace TermManager.Layouts.TermManager
             var ssa_id = ts_dialog_search_proxies.SelectedValue;
             var site = SPContext.Current.Site;
             var taxonomySession = new TaxonomySession(site);
-            var listItems = new ListItem[tss_basket.Items.Count];
-            tss_basket.Items.CopyTo(listItems, 0);
             var selectedIndices = tss_basket.GetSelectedIndices();
 
-            foreach (var item in tss_basket.Items)
+            foreach (ListItem item in tss_basket.Items)
             {
                 // Keep not selected items in the basket
-                if (!((ListItem)item).Selected) continue;
-                string[] values = ((ListItem)item).Value.Split(';');
+                if (!item.Selected) continue;
+                string[] values = item.Value.Split(';');
                 string tsId = values[0];
                 string tsetId = values[1];
 
@@ -300,7 +296,7 @@ namespace TermManager.Layouts.TermManager
         public void tss_downloadsynonyms_handler(object sender, EventArgs e)
         {
             var ms = new MemoryStream();
-            exportSynonyomCSV(ms);
+            exportSynonymCSV(ms);
             // GetBuffer returns the whole underlying array, which can be longer than the written
             // data, so only ms.Length bytes are decoded.
             var str = Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
@@ -321,15 +317,15 @@ namespace TermManager.Layouts.TermManager
             Response.End();
         }
 
-        private void exportSynonyomCSV(Stream stream)
+        private void exportSynonymCSV(Stream stream)
         {
-            var writeStream = new StreamWriter(stream, Encoding.UTF8);
+            var writer = new StreamWriter(stream, Encoding.UTF8);
             var site = SPContext.Current.Site;
             var taxonomySession = new TaxonomySession(site);
 
             foreach (ListItem item in tss_basket.Items)
             {
-                string[] values = ((ListItem)item).Value.Split(';');
+                string[] values = item.Value.Split(';');
                 string tsId = values[0];
                 string tsetId = values[1];
 
@@ -338,21 +334,21 @@ namespace TermManager.Layouts.TermManager
 
                 if (termSet != null)
                 {
-                    exportSynonymCSV(writeStream, termSet);
+                    exportSynonymCSV(writer, termSet);
                 }
             }
 
             // A final CRLF is written even when no term set produced rows, so the file is never
             // empty.
-            writeStream.Write("\r\n");
-            writeStream.Flush();
+            writer.Write("\r\n");
+            writer.Flush();
         }
 
-        private void exportSynonymCSV(StreamWriter stream, TermSet tset)
+        private void exportSynonymCSV(StreamWriter writer, TermSet tset)
         {
             var installedLanguages = SPLanguageSettings.GetGlobalInstalledLanguages(15);
 
-            Dictionary<int, string> LanguageTags = new Dictionary<int, string>();
+            Dictionary<int, string> languageTags = new Dictionary<int, string>();
 
             foreach (SPLanguage language in installedLanguages)
             {
@@ -364,7 +360,7 @@ namespace TermManager.Layouts.TermManager
                 }
                 // Keys are LCIDs, matched against label.Language below. Dictionary.Add throws on a
                 // duplicate LCID.
-                LanguageTags.Add(language.LCID, lang);
+                languageTags.Add(language.LCID, lang);
             }
 
             foreach (var currTerm in tset.GetAllTerms())
@@ -380,10 +376,10 @@ namespace TermManager.Layouts.TermManager
                         {
                             // Commas inside labels become spaces because fields are not quoted.
                             // Each pair of different labels in one language is written both ways:
-                            // labels A and B give "A,B" and "B,A". Indexing LanguageTags throws
+                            // labels A and B give "A,B" and "B,A". Indexing languageTags throws
                             // KeyNotFoundException for a label language not in the installed list.
-                            string line = String.Format("{0},{1},{2}\r\n", label.Value.Replace(',', ' '), synonym.Value.Replace(',', ' '), LanguageTags[label.Language]);
-                            stream.Write(line);
+                            string line = String.Format("{0},{1},{2}\r\n", label.Value.Replace(',', ' '), synonym.Value.Replace(',', ' '), languageTags[label.Language]);
+                            writer.Write(line);
                         }
                     }
                 }
@@ -401,9 +397,9 @@ namespace TermManager.Layouts.TermManager
 
             var site = SPContext.Current.Site;
             var taxonomySession = new TaxonomySession(site);
-            foreach (var item in tss_basket.Items)
+            foreach (ListItem item in tss_basket.Items)
             {
-                string[] values = ((ListItem)item).Value.Split(';');
+                string[] values = item.Value.Split(';');
                 string tsId = values[0];
                 string tsetId = values[1];
 
