@@ -221,11 +221,11 @@ namespace TermManager.Layouts.TermManager
                 {
                     TermstoreTreeNode resulttree = new TermstoreTreeNode(termStore.Id);
 
-                    foreach (TreeNode group_x in termstore.children)
+                    foreach (TreeNode groupNode in termstore.children)
                     {
-                        foreach (TreeNode child_x in group_x.children)
+                        foreach (TreeNode childNode in groupNode.children)
                         {
-                            var child = (TermSetTreeNode)child_x;
+                            var child = (TermSetTreeNode)childNode;
                             var set = termStore.GetTermSet(new Guid(child.termSetGuid));
                             TermCollection terms = set.GetTerms(term, termStore.DefaultLanguage, false);
                             foreach (Term term_item in terms)
@@ -329,14 +329,14 @@ namespace TermManager.Layouts.TermManager
                 // for each child create tree
                 TermTreeNode parentnode = new TermTreeNode(termOrSet.Id);
 
-                int limit_, offset_;
-                limit_ = (limit == -1 ? termOrSet.Terms.Count : Math.Min(termOrSet.Terms.Count, offset + limit));
-                offset_ = offset;
+                int end, index;
+                end = (limit == -1 ? termOrSet.Terms.Count : Math.Min(termOrSet.Terms.Count, offset + limit));
+                index = offset;
                 for (; 
-                    offset_ < limit_; 
-                    offset_++)
+                    index < end; 
+                    index++)
                 {
-                    var child = termOrSet.Terms[offset_];
+                    var child = termOrSet.Terms[index];
                     var node = new TermTreeNode(child.Id);
                     node.title = child.Name;
                     node.key = child.Name;
@@ -393,7 +393,7 @@ namespace TermManager.Layouts.TermManager
                     termStore = session.TermStores[0];
                 }
 
-                Group group = termStore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString().Equals(groupId));
+                Group group = termStore.Groups.FirstOrDefault(x => x.Id.ToString().Equals(groupId));
                 
                     
                 // get all terms
@@ -403,7 +403,7 @@ namespace TermManager.Layouts.TermManager
 
                 if (group != null)
                 {
-                    TermSet termSet = group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString().Equals(termSetId));
+                    TermSet termSet = group.TermSets.FirstOrDefault(x => x.Id.ToString().Equals(termSetId));
                     if (termSet != null)
                     {
                         if (term == "")
@@ -424,13 +424,12 @@ namespace TermManager.Layouts.TermManager
                             }
                             if (current != null)
                             {
-                                var nodes = getMultipleRootNodes_(termStore, current);
+                                var nodes = getMultipleRootTerms(termStore, current);
 
                                 foreach (var node in nodes)
                                 {
-                                    Term child = node;
-                                    roots.Add(child);
-                                    terms.AddRange(GraspTermStore.GetTerms(child, substring, termStore.DefaultLanguage, true, 20));
+                                    roots.Add(node);
+                                    terms.AddRange(GraspTermStore.GetTerms(node, substring, termStore.DefaultLanguage, true, 20));
                                 }
                             }
                         }
@@ -473,18 +472,18 @@ namespace TermManager.Layouts.TermManager
                 TermstoreTreeNode tree = new TermstoreTreeNode(termStore.Id);
 
                 // create tree structure for each term
-                foreach (Term term_ in terms)
+                foreach (Term match in terms)
                 {
-                    if (!nodedict.ContainsKey(term_.Id.ToString()))
+                    if (!nodedict.ContainsKey(match.Id.ToString()))
                     {
-                        var node = new TermTreeNode(term_.Id);
-                        node.title = term_.Name;
-                        node.key = term_.Name;
+                        var node = new TermTreeNode(match.Id);
+                        node.title = match.Name;
+                        node.key = match.Name;
                         node.isFolder = false;
-                        node.isLazy = term_.TermsCount > 0 || TermTools.hasAdditionalChilds(term_);
+                        node.isLazy = match.TermsCount > 0 || TermTools.hasAdditionalChilds(match);
 
-                        node.uri = term_.CustomProperties.ContainsKey("uri") ? term_.CustomProperties["uri"] : null;
-                        foreach (var x in TreeNodeTools.createParentsUpToRoot(termStore, term_, node, term != "" ? roots : null, nodedict, termSetId == System.Guid.Empty.ToString(), groupId == System.Guid.Empty.ToString(), false, false, true))
+                        node.uri = match.CustomProperties.ContainsKey("uri") ? match.CustomProperties["uri"] : null;
+                        foreach (var x in TreeNodeTools.createParentsUpToRoot(termStore, match, node, term != "" ? roots : null, nodedict, termSetId == System.Guid.Empty.ToString(), groupId == System.Guid.Empty.ToString(), false, false, true))
                         {
                             if (!buildtree.Contains(x))
                             {
@@ -520,7 +519,7 @@ namespace TermManager.Layouts.TermManager
                     termStore = session.TermStores[0];
                 }
 
-                Group group = termStore.Groups.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString().Equals(groupId));
+                Group group = termStore.Groups.FirstOrDefault(x => x.Id.ToString().Equals(groupId));
                 
                 
                 // get all terms
@@ -528,7 +527,7 @@ namespace TermManager.Layouts.TermManager
 
                 if (group != null)
                 {  
-                    TermSet termSet = group.TermSets.FirstOrDefault(x => ((TaxonomyItem)x).Id.ToString().Equals(termSetId));
+                    TermSet termSet = group.TermSets.FirstOrDefault(x => x.Id.ToString().Equals(termSetId));
                     if (termSet != null)
                     {
                             if (term == "")
@@ -549,12 +548,11 @@ namespace TermManager.Layouts.TermManager
                             }
                             if (current != null)
                             {
-                                var nodes = getMultipleRootNodes_(termStore, current);
+                                var nodes = getMultipleRootTerms(termStore, current);
 
                                 foreach (var node in nodes)
                                 {
-                                    Term child = node;
-                                    terms.AddRange(GraspTermStore.GetTerms(child, substring, termStore.DefaultLanguage, true, 20));
+                                    terms.AddRange(GraspTermStore.GetTerms(node, substring, termStore.DefaultLanguage, true, 20));
                                 }
                             }
                         }
@@ -726,13 +724,13 @@ namespace TermManager.Layouts.TermManager
                     throw new ArgumentException();
                 }
 
-                Term term_item_base = TreeNodeTools.getTerm(termStore, termId);
+                Term term = TreeNodeTools.getTerm(termStore, termId);
                 var terms = new List<Term>();
-                if (term_item_base.Parent != null)
+                if (term.Parent != null)
                 {
-                    terms.Add(term_item_base.Parent);
+                    terms.Add(term.Parent);
                 }
-                string [] parents = TermTools.getParentGUIDs(term_item_base);
+                string [] parents = TermTools.getParentGUIDs(term);
                 foreach (var guid in parents)
                 {
                     Term current = TreeNodeTools.getTerm(termStore, guid);
@@ -773,10 +771,10 @@ namespace TermManager.Layouts.TermManager
                     throw new ArgumentException();
                 }
 
-                Term term_item_base = TreeNodeTools.getTerm(termStore, termId);
+                Term term = TreeNodeTools.getTerm(termStore, termId);
                 var terms = new List<Term>();
-                string [] parents = TermTools.getRelatedGUIDs(term_item_base);
-                foreach (var guid in parents)
+                string [] related = TermTools.getRelatedGUIDs(term);
+                foreach (var guid in related)
                 {
                     Term current = TreeNodeTools.getTerm(termStore, guid);
                     if (current == null) { // might happen when related term exists in a different termstore
@@ -823,21 +821,21 @@ namespace TermManager.Layouts.TermManager
                 deletelist.Add(term);
                 for (int i = 0; i < deletelist.Count; i++)
                 {
-                    Term delTermGeneric = deletelist[i];
-                    if (delTermGeneric.TermsCount > 0)
+                    Term toDelete = deletelist[i];
+                    if (toDelete.TermsCount > 0)
                     {
-                        deletelist.AddRange(((TermSetItem)delTermGeneric).Terms.ToList());
+                        deletelist.AddRange(toDelete.Terms.ToList());
                     }
 
-                    var childrens = TermTools.getChildGUIDs(delTermGeneric);
-                    foreach (var child in childrens) {
-                        TermTools.removeChildGUID(delTermGeneric, child);
+                    var children = TermTools.getChildGUIDs(toDelete);
+                    foreach (var child in children) {
+                        TermTools.removeChildGUID(toDelete, child);
                     }
 
-                    var parents = TermTools.getParentGUIDs(delTermGeneric);
+                    var parents = TermTools.getParentGUIDs(toDelete);
                     foreach (var parent in parents)
                     {
-                        TermTools.removeParentGUID(delTermGeneric, parent);
+                        TermTools.removeParentGUID(toDelete, parent);
                     }
 
                     termStore.CommitAll();
@@ -886,7 +884,7 @@ namespace TermManager.Layouts.TermManager
 
                 string[] newParents = parentGuidAsList == "" ? new string[] {} : parentGuidAsList.Split(';');
 
-                var oldParents = TermTools.getParentGUIDs(term).ToList<string>();
+                var oldParents = TermTools.getParentGUIDs(term).ToList();
 
                 if (term.Parent != null)
                 {
@@ -952,7 +950,7 @@ namespace TermManager.Layouts.TermManager
 
                 string[] newChildren = childGuidAsList == "" ? new string[] { } : childGuidAsList.Split(';');
 
-                var oldChildren = TermTools.getChildGUIDs(term).ToList<string>();
+                var oldChildren = TermTools.getChildGUIDs(term).ToList();
 
                 foreach (Term child in term.Terms)
                 {
@@ -1021,12 +1019,12 @@ namespace TermManager.Layouts.TermManager
                 }
 
                 // fetch term
-                Term terms = TreeNodeTools.getTerm(termStore, termId);
+                Term term = TreeNodeTools.getTerm(termStore, termId);
 
 
                 string[] newRelated = relatedGuidAsList == "" ? new string[] { } : relatedGuidAsList.Split(';');
 
-                var oldRelated = TermTools.getRelatedGUIDs(terms).ToList<string>();
+                var oldRelated = TermTools.getRelatedGUIDs(term).ToList();
 
                 var intersection = newRelated.Intersect(oldRelated);
                 var removed = oldRelated.Except(intersection);
@@ -1034,14 +1032,14 @@ namespace TermManager.Layouts.TermManager
 
                 foreach (string addedGUID in added)
                 {
-                    TermTools.addRelatedGUID(terms, addedGUID);
+                    TermTools.addRelatedGUID(term, addedGUID);
                 }
 
                 Logger.debug("removing " + removed.Count() + " children");
                 foreach (string removedGUID in removed)
                 {
                     Logger.debug("..removing " + removedGUID);
-                    TermTools.removeRelatedGUID(terms, removedGUID);
+                    TermTools.removeRelatedGUID(term, removedGUID);
                     Logger.debug("..done");
                 }
                 Logger.debug("..done");
@@ -1054,7 +1052,7 @@ namespace TermManager.Layouts.TermManager
                 {
                     status = "success",
                     message = "",
-                    t=terms.LastModifiedDate.Ticks
+                    t=term.LastModifiedDate.Ticks
                 });
                 return stringWriter.ToString();
 
@@ -1189,8 +1187,8 @@ namespace TermManager.Layouts.TermManager
 
                 Term term = TreeNodeTools.getTerm(termStore, termId);
                 var list = new List<object>();
-                foreach (var key in ((TermSetItem)term).CustomProperties.Keys) {
-                    list.Add(new { key = key, value = ((TermSetItem)term).CustomProperties[key]});
+                foreach (var key in term.CustomProperties.Keys) {
+                    list.Add(new { key = key, value = term.CustomProperties[key]});
                 }
                 return JsonConvert.SerializeObject(list.ToArray());
             }
@@ -1201,7 +1199,7 @@ namespace TermManager.Layouts.TermManager
                 return JsonConvert.SerializeObject(new { status = "error", message = message });
             }
         }
-        private static List<Term> getMultipleRootNodes_(TermStore termStore, Term term)
+        private static List<Term> getMultipleRootTerms(TermStore termStore, Term term)
         {
             if (term == null)
             {
@@ -1213,7 +1211,7 @@ namespace TermManager.Layouts.TermManager
 
 
 
-            return subtreeIds.Select(x => termStore.GetTerm(x)).ToList<Term>();
+            return subtreeIds.Select(x => termStore.GetTerm(x)).ToList();
 
 
         }
