@@ -54,11 +54,11 @@ namespace TermManager.TermDetailsView
         {
             // The "as" cast yields null if the loaded control is another type, and a null is still
             // added below.
-            Control ctrl = Page.LoadControl(_ascxPath) as TermDetailsViewUserControl;
+            TermDetailsViewUserControl ctrl = Page.LoadControl(_ascxPath) as TermDetailsViewUserControl;
 
             if (ctrl != null)
             {
-                (ctrl as TermDetailsViewUserControl).WebPartControl = this;
+                ctrl.WebPartControl = this;
             }
 
             this.Controls.Add(ctrl);
@@ -88,16 +88,16 @@ namespace TermManager.TermDetailsView
 
                 // Controls[0] is the user control added in CreateChildControls; it is null when
                 // the .ascx did not load as TermDetailsViewUserControl.
-                TermDetailsViewUserControl tdvuc = Controls[0] as TermDetailsViewUserControl;
+                TermDetailsViewUserControl userControl = Controls[0] as TermDetailsViewUserControl;
                 // Keys are the tree web part's parameter names prefixed with the configured
                 // variable, e.g. "TermNode" gives "TermNode.GUID" and "TermNode.Termstore".
                 string guidID = TreeViewVariable + ".GUID";
                 string termstoreID = TreeViewVariable + ".Termstore";
-                if (tdvuc != null)   // Get the display control
+                if (userControl != null)   // Get the display control
                 {
                     // update details control on connection
                     // read details
-                    tdvuc.setTermData(UserData[termstoreID][0], UserData[guidID][0]);
+                    userControl.setTermData(UserData[termstoreID][0], UserData[guidID][0]);
                 }
 
                 // schema to get data for details display from consumer

@@ -41,11 +41,11 @@ namespace TermManager.TermDetailsView
         protected System.Web.UI.WebControls.Table tdv_custom_properties_content;
         private string termId_parameter = null;
 
-        TermDetailsView dd;
+        TermDetailsView webPartControl;
         public TermDetailsView WebPartControl
         {
-            get => (TermDetailsView)dd;
-            set => dd = value;
+            get => webPartControl;
+            set => webPartControl = value;
         }
         public IDictionary<string, ReadOnlyCollection<string>> UserData
         {
@@ -69,7 +69,7 @@ namespace TermManager.TermDetailsView
             if (!IsPostBack)
             {
                 // populate language list
-                SPLanguageCollection langs = SPLanguageSettings.GetGlobalInstalledLanguages(0xf);
+                SPLanguageCollection langs = SPLanguageSettings.GetGlobalInstalledLanguages(15);
                 foreach (SPLanguage lang in langs)
                 {
                     tdv_language_selector.Items.Add(new ListItem(new CultureInfo(lang.LCID).DisplayName, lang.LCID.ToString()));
@@ -165,11 +165,10 @@ namespace TermManager.TermDetailsView
             var labels = term.Labels.Where(x => !x.IsDefaultForLanguage && x.Language == selectedLanguage);
             foreach (Microsoft.SharePoint.Taxonomy.Label label in labels)
             {
-                CultureInfo culture = new CultureInfo(label.Language);
                 tdv_alternative_labels_content.Items.Add(label.Value);
             }
             // none text
-            if (labels.Count(x => true) == 0)
+            if (!labels.Any())
             {
                 tdv_alternative_labels_content.Items.Add(tdv_noneLabel);
             }
@@ -217,8 +216,7 @@ namespace TermManager.TermDetailsView
             string[] parentGuids = TermTools.getParentGUIDs(term);
             foreach (var parentGuid in parentGuids)
             {
-                string guidString = parentGuid;
-                Term parentTerm = getTerm(termStore, guidString);
+                Term parentTerm = getTerm(termStore, parentGuid);
                 if (parentTerm != null)
                 {
                     tdv_parents_content.Items.Add(parentTerm.Name);
@@ -230,8 +228,7 @@ namespace TermManager.TermDetailsView
             string[] relatedGuids = TermTools.getRelatedGUIDs(term);
             foreach (var relatedGuid in relatedGuids)
             {
-                string guidString = relatedGuid;
-                Term relatedTerm = getTerm(termStore, guidString);
+                Term relatedTerm = getTerm(termStore, relatedGuid);
                 if (relatedTerm != null)
                 {
                     tdv_related_content.Items.Add(relatedTerm.Name);
@@ -256,7 +253,7 @@ namespace TermManager.TermDetailsView
             }
 
             // none
-            if (otherCustomProperties.Count(x => true) == 0)
+            if (!otherCustomProperties.Any())
             {
                 TableRow newRow = new TableRow();
                 TableCell valueCell = new TableCell();
@@ -284,7 +281,7 @@ namespace TermManager.TermDetailsView
         }
 
         /// <summary>
-        /// regeisters clientscript block for jquery to set initial dimensions correctly
+        /// registers clientscript block for jquery to set initial dimensions correctly
         /// </summary>
         private void WebPart_ClientScript_PreRender(object sender, EventArgs e)
         {

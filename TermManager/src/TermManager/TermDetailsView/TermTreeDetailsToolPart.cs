@@ -37,10 +37,9 @@ namespace TermManager.TermDetailsView
         /// </summary>
         public override void ApplyChanges()
         {
-            Microsoft.SharePoint.WebPartPages.WebPart temp = ParentToolPane.SelectedWebPart;
             // Cast throws InvalidCastException if the pane's selected web part is not a
             // TermDetailsView.
-            TermDetailsView webPart = (TermDetailsView)temp;
+            TermDetailsView webPart = (TermDetailsView)ParentToolPane.SelectedWebPart;
             // Form field is read by the name set in Init; if the field is absent this stores null.
             webPart.TreeViewVariable = Page.Request.Form[mTreeviewVariable];
         }
@@ -60,10 +59,8 @@ namespace TermManager.TermDetailsView
         /// </summary>
         protected override void RenderToolPart(HtmlTextWriter output)
         {
-            // get the selected webpart
-            Microsoft.SharePoint.WebPartPages.WebPart temp = ParentToolPane.SelectedWebPart;
             // save a reference to the selected webpart
-            TermDetailsView webPart = (TermDetailsView)temp;
+            TermDetailsView webPart = (TermDetailsView)ParentToolPane.SelectedWebPart;
 
             // write html
             output.Write("<div style=\"margin-top: 10px;\">");

@@ -28,7 +28,7 @@ namespace TermManager.TermTreeView
         }
 	    #endregion
 
-		#region SELECTED TERM INF0
+		#region SELECTED TERM INFO
 		[DefaultValue("")]
 		[Category("Miscellaneous")]
 		[FriendlyName("Termstore")]

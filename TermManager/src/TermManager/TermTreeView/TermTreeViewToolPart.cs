@@ -139,7 +139,7 @@ namespace TermManager.TermTreeView
             {
                 // Null or the empty Guid means no store was chosen. The first store is used
                 // instead, the same fallback the user control applies.
-                if (termstoreValue == null || termstoreValue.Equals((Guid.Empty).ToString()))
+                if (termstoreValue == null || termstoreValue.Equals(Guid.Empty.ToString()))
                 {
                     termstoreValue = txSession.TermStores[0].Id.ToString();
                 }
@@ -166,7 +166,7 @@ namespace TermManager.TermTreeView
                 output.Write(groupText + "<br /><select name=\"" + group + "\" id='grasp_treeview_webpart_group' onchange='javascript: __doPostBack();' style=\"width: 100%\">");
                 // When no group is set, the label text is used as the value. It never equals a
                 // group id, so no group option is marked selected and the "all" option shows.
-                if (groupValue == null || groupValue.Equals((Guid.Empty).ToString()))
+                if (groupValue == null || groupValue.Equals(Guid.Empty.ToString()))
                 {
                     groupValue = allNotDefinedText;
                 }
@@ -189,7 +189,7 @@ namespace TermManager.TermTreeView
                 //TermSet
                 output.Write("<div style=\"margin-top: 10px;\">");
                 output.Write(termsetText + "<br /><select name=\"" + termset + "\" id='grasp_treeview_webpart_termset' onchange='javascript: __doPostBack();' style=\"width: 100%\">");
-                if (termsetValue == null || termsetValue.Equals((Guid.Empty).ToString()))
+                if (termsetValue == null || termsetValue.Equals(Guid.Empty.ToString()))
                 {
                     termsetValue = allNotDefinedText;
                 }
