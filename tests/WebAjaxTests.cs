@@ -3,7 +3,7 @@ using Microsoft.SharePoint.Taxonomy;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>Job 18: the page methods of TermManagerAjax.aspx, one test per group, then the rules they rest on.</summary>
+/// <summary>The page methods of TermManagerAjax.aspx, one test per group, then the rules they rest on.</summary>
 [Collection("web")]
 public class WebAjaxTests
 {

@@ -9,7 +9,7 @@ using Microsoft.SharePoint.Taxonomy;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>Jobs 11 to 16: the delegate control and the import, export, synonym and dictionary dialogs.</summary>
+/// <summary>The delegate control and the import, export, synonym and dictionary dialogs.</summary>
 [Collection("web")]
 public class WebDialogTests
 {
@@ -28,7 +28,7 @@ public class WebDialogTests
     static string Value(string html, string id, string text) => Regex.Match(Select(html, id), "value=\"([^\"]*)\">" + text + "<").Groups[1].Value;
 
     static string imported;
-    /// <summary>Job 11's postback, once: animals.ttl of the library into a new group.</summary>
+    /// <summary>The delegate control's postback, once: animals.ttl of the library into a new group.</summary>
     string Import(string storeName = Store)
     {
         SPList library = WebData.Library;

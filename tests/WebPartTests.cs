@@ -5,7 +5,7 @@ using Microsoft.SharePoint.Taxonomy;
 using Newtonsoft.Json;
 using Xunit;
 
-/// <summary>Jobs 17 and 19 to 23: the tagging rule and term select dialogs, the term tree browser and its web parts.</summary>
+/// <summary>The tagging rule and term select dialogs, the term tree browser and its web parts.</summary>
 [Collection("web")]
 public class WebPartTests
 {
