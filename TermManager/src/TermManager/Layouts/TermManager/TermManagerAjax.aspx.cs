@@ -181,10 +181,9 @@ namespace TermManager.Layouts.TermManager
                 TermstoreTreeNode termstore = new TermstoreTreeNode(termStore.Id);
 
                 // create group sub nodes
-                var guid = Guid.Empty;
                 foreach (Group group in termStore.Groups)
                 {
-                    if (groupId.Equals(guid.ToString())) { // all groups must be shown
+                    if (groupId.Equals(Guid.Empty.ToString())) { // all groups must be shown
                     }
                     else if (groupId != group.Id.ToString()) { // only selected group must be shown
                         continue;
@@ -200,7 +199,7 @@ namespace TermManager.Layouts.TermManager
                     // create term set sub nodes
                     foreach (TermSet termset in group.TermSets)
                     {
-                        if (termSetId.Equals(guid.ToString())) { // all term sets must be shown
+                        if (termSetId.Equals(Guid.Empty.ToString())) { // all term sets must be shown
                         }
                         else if (termSetId != termset.Id.ToString()) { // only selected term set must be shown
                             continue;
@@ -246,7 +245,7 @@ namespace TermManager.Layouts.TermManager
                     termstore = resulttree;
 
                 }
-                else if (termSetId != guid.ToString())
+                else if (termSetId != Guid.Empty.ToString())
                 {
                     var child = (TermSetTreeNode)termstore.children.First(x => x.children.Length > 0).getFirstChild();
 
@@ -267,7 +266,7 @@ namespace TermManager.Layouts.TermManager
 
                     termstore.children = new TreeNode[] { child };
                 }
-                else if(groupId != guid.ToString())  {
+                else if(groupId != Guid.Empty.ToString())  {
                     var child = (GroupTreeNode)termstore.getFirstChild();
 
                     termstore.children = new TreeNode[] { child };
